@@ -279,6 +279,76 @@ internal static class WispRules
   internal static float RestHeight(double time,float height) => (-0.20f + 0.008f * (float)Math.Sin(time * 1.3)) * height / ReferenceHeight;
 }
 
+internal sealed class WispVisual : System.IDisposable
+{
+  private readonly GameObject body;
+  private readonly Mesh mesh;
+  private readonly Material glow;
+  private readonly Component restLight;
+  private readonly WispSound sound;
+  private readonly float height;
+
+  // The wisp's glowing body flies through the cage; its tiny rest light shows only while it rests.
+  internal WispVisual(Transform parent,int layer,float height,Material material)
+  {
+    this.height = height;
+    body = new GameObject("OctoPack_WispBody") { layer = layer };
+    body.transform.SetParent(parent,false);
+    body.transform.localScale = Vector3.one * (0.022f * height / WispRules.ReferenceHeight);
+    mesh = new Mesh { name = "OctoPack_WispBody" };
+    mesh.vertices = new[] { Vector3.up,Vector3.down,Vector3.right,-Vector3.right,Vector3.forward,-Vector3.forward };
+    mesh.triangles = new[] { 0,4,2, 0,2,5, 0,5,3, 0,3,4, 1,2,4, 1,5,2, 1,3,5, 1,4,3 };
+    mesh.RecalculateNormals(); mesh.RecalculateBounds();
+    glow = new Material(material) { name = "OctoPack_WispGlow" };
+    glow.EnableKeyword("_EMISSION");
+    body.AddComponent<MeshFilter>().sharedMesh = mesh;
+    var render = body.AddComponent<MeshRenderer>(); render.sharedMaterial = glow; render.shadowCastingMode = ShadowCastingMode.Off;
+    var rest = new GameObject("OctoPack_WispRestLight") { layer = layer };
+    rest.transform.SetParent(body.transform,false);
+    restLight = rest.AddComponent(LanternLight.EngineType("Light"));
+    LanternLight.Set(restLight,"type","Point"); LanternLight.Set(restLight,"shadows","None");
+    LanternLight.Set(restLight,"color",LanternVariants.Colors[WispRules.Variant]);
+    LanternLight.Set(restLight,"range",WispRules.RestLightRange); LanternLight.Set(restLight,"intensity",WispRules.RestIntensity);
+    LanternLight.Set(restLight,"enabled",false);
+    sound = new WispSound(parent);
+  }
+
+  internal void Tick(bool lit,bool visible)
+  {
+    if(body.activeSelf != visible) body.SetActive(visible);
+    body.transform.localPosition = lit ? Position(height) : new Vector3(0f,WispRules.RestHeight(Time.time,height),0f);
+    glow.SetColor("_EmissionColor",LanternVariants.Colors[WispRules.Variant] * (lit ? 2f : 0.35f));
+    LanternLight.Set(restLight,"enabled",visible && !lit);
+    sound.Tick(body.transform.localPosition,lit && visible);
+  }
+
+  public void Dispose()
+  {
+    sound.Dispose();
+    if(body) UnityEngine.Object.Destroy(body);
+    if(mesh) UnityEngine.Object.Destroy(mesh);
+    if(glow) UnityEngine.Object.Destroy(glow);
+  }
+
+  internal static Vector3 Position(float height) { WispRules.Flight(Time.time,height,out var x,out var y,out var z); return new Vector3(x,y,z); }
+
+  internal static GameObject Source()
+  {
+    if(!ZNetScene.instance) return null;
+    foreach(var prefab in ZNetScene.instance.m_prefabs) if(prefab && prefab.GetComponentInChildren<Demister>(true)) return prefab;
+    return null;
+  }
+
+  internal static StatusEffect NativeEffect()
+  {
+    var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Demister") : null;
+    var item = prefab ? prefab.GetComponent<ItemDrop>() : null;
+    return item ? item.m_itemData.m_shared.m_equipStatusEffect : null;
+  }
+
+  internal static ParticleSystemForceField MistTemplate() { var source = Source(); return source ? source.GetComponentInChildren<ParticleSystemForceField>(true) : null; }
+}
+
 internal sealed class WispSoundGate
 {
   private bool started;

@@ -230,8 +230,8 @@ namespace OctoPack_addon_LanternArm
 				Surface.Ring(Post(side, 0.598f), 0.0241f, 0.0210f, 0f),
 				Surface.Ring(Post(side, 0.620f), 0.0241f, 0.0210f, 0f)
 			};
-			Cuff.Loft(cuffOuter, closed: false);
-			Cuff.Loft(cuffInner, closed: false, flip: true);
+			Cuff.Loft(cuffOuter, caps: false);
+			Cuff.Loft(cuffInner, caps: false, reverse: true);
 			Cuff.Rim(cuffOuter[1], cuffInner[1], true);
 			Cuff.Rim(cuffOuter[0], cuffInner[0], false);
 			for (var t = 0; t < Cuff.Triangles.Count; t += 3)

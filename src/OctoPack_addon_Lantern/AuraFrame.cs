@@ -19,6 +19,16 @@ internal struct AuraTint {
  internal AuraTint Opacity(float a){return new AuraTint(R,G,B,A*a);}
  internal static AuraTint Lerp(AuraTint a,AuraTint b,float t){return new AuraTint(AuraMath.Lerp(a.R,b.R,t),AuraMath.Lerp(a.G,b.G,t),AuraMath.Lerp(a.B,b.B,t),AuraMath.Lerp(a.A,b.A,t));}
 }
+internal interface IAuraEffect {
+ float Duration{get;}
+ void Evaluate(float age,AuraFrame frame,bool reduced);
+}
+internal struct AuraDot {
+ internal AuraVec Position;internal float Radius,Stretch,Angle;internal AuraTint Color;internal int Sprite;internal bool Smoke;
+}
+internal struct AuraQuad {
+ internal AuraVec A,B,C,D;internal AuraTint Color,ColorB,ColorC,ColorD;internal int Sprite;
+}
 internal sealed class AuraFrame {
  internal readonly AuraDot[] Dots=new AuraDot[768];
  internal readonly AuraQuad[] Quads=new AuraQuad[2400];

@@ -66,7 +66,7 @@ sealed class Plugin : MonoBehaviour
         catch (Exception e)
         {
             LanternAttachments.Unregister(this);
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             Logger.LogError("Lantern arm activation failed; original bedroll attachment retained: " + e);
         }
     }
@@ -151,7 +151,7 @@ sealed class Plugin : MonoBehaviour
         Config.SettingChanged -= SettingsChanged;
         ArmItems.Dispose();
         LanternAttachments.Unregister(this);
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         foreach (var rig in UnityEngine.Object.FindObjectsByType<ArmRig>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             rig.Shutdown();

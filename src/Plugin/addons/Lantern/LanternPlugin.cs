@@ -134,7 +134,7 @@ namespace OctoPack_addon_Lantern
                 Logger.LogInfo("Lantern add-on hooks ready. Existing backpack DLL remains unchanged.");
             }
             catch (Exception e)
-            { failed = true; harmony?.UnpatchSelf(); Logger.LogError("Lantern hooks failed: " + e); }
+            { failed = true; harmony?.UnpatchAll(harmony.Id); Logger.LogError("Lantern hooks failed: " + e); }
         }
         private void Start()
         {
@@ -467,7 +467,7 @@ namespace OctoPack_addon_Lantern
             foreach (var preview in FindObjectsByType<MenuLanternRig>(FindObjectsSortMode.None)) Destroy(preview);
             foreach (var fit in FindObjectsByType<LanternColliderFit>(FindObjectsSortMode.None)) fit.Restore();
             Deactivate();
-            harmony?.UnpatchSelf(); LanternItems.Dispose(); LanternItems.DisposeIcon(); HousingCookie.Dispose();
+            harmony?.UnpatchAll(harmony.Id); LanternItems.Dispose(); LanternItems.DisposeIcon(); HousingCookie.Dispose();
             foreach (var dropped in FindObjectsByType<DroppedLantern>(FindObjectsSortMode.None)) Destroy(dropped);
             foreach (var rig in FindObjectsByType<LanternRig>(FindObjectsSortMode.None)) Destroy(rig);
             Instance = null;
