@@ -51,6 +51,7 @@ static class Program
         }
         Print("Unloading plug-ins.");
         UnityEngine.Object.Destroy(Chainloader.ManagerObject);
+        Print("unloaded: " + ObjectDB.instance.m_recipes.Count + " recipes in ObjectDB, " + HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0) + " patched methods");
         return 0;
     }
 

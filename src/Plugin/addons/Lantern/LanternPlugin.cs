@@ -46,10 +46,10 @@ namespace OctoPack_addon_Lantern
         private void Awake()
         {
             Instance = this;
+            LegacyMigration.Config(Config);
             LanternAura.Configure(Config); LanternAbilities.Configure(Config);
             LanternColliderFit.HeightFor = item => Instance && Instance.Enabled.Value && LanternItems.Marked(item.m_itemData) ? Instance.EffectiveHeight * BackpackBridge.PackScale() : 0f;
             LanternColliderFit.Log = text => Logger.LogInfo(text);
-            LegacyMigration.Config(Config);
             CastLightMultiplier = Number("00 Lighting Controls", "CastLightBrightness", 0.7f, 0f, 2f, "Cast-light multiplier. Default 0.7 makes Lighting / Intensity settings 30 percent dimmer. 1 restores the previous brightness. Does not change crystal glow or aura range.");
             WispBrightness = Number("Wisp Lantern", "CastLightBrightness", 0.37f, 0f, 2f, "Wisp-only cast-light multiplier while lit. Default 0.37 replaces the global cast-light multiplier for this lantern. Resting blue glow remains very dim and does not clear mist.");
             AllShadowLayers = Config.Bind("00 Lighting Controls", "IncludeAllShadowLayers", true, "Include every render layer and disable the optional wearer-shadow exclusion/fill light while enabled.");
