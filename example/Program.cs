@@ -186,6 +186,14 @@ static class Program
                 break;
             }
             case "save": { var pkg = new ZPackage(); player.Save(pkg); Print("saved " + pkg.Size() + " bytes"); break; }
+            case "zdo":
+            {
+                // What the local player's add-on publishes for other clients.
+                var zdo = player.GetComponent<ZNetView>().GetZDO();
+                Print("published variant=" + zdo.GetInt("OctoPack_addon_Lantern.Variant.v1") + " equipped=" + zdo.GetBool("OctoPack_addon_Lantern.Active.v1") + " lit=" + zdo.GetBool("OctoPack_addon_Lantern.Lit.v1")
+                    + " carry=" + zdo.GetInt("OctoPack_addon_Lantern.CarryMode.v1") + " arm=" + zdo.GetBool("OctoPack_addon_LanternArm.Equipped.v1") + " ability=" + zdo.GetString("OctoPack.LanternAbility.v1"));
+                break;
+            }
             case "globalkey": ZoneSystem.instance.SetGlobalKey((GlobalKeys)Enum.Parse(typeof(GlobalKeys), w[1])); break;
             case "config":
             {
