@@ -227,18 +227,21 @@ static class Program
             .Select(s => { float level = 10f; seman.ModifySkillLevel(s, ref level); return s + " " + F(level); })));
     }
 
-    /// <summary>Every OctoPack_ object and what lies under it: path, active state, components and their key values.</summary>
+    /// <summary>Every object tree that holds an OctoPack_ object, depth first: path, active state, components and their key values.</summary>
     static void Scene()
     {
-        foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+        foreach (var root in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(t => !t.parent))
         {
-            var path = new List<string>();
-            bool ours = false;
-            for (var p = t; p; p = p.parent) { path.Insert(0, p.name); ours |= p.name.StartsWith("OctoPack_"); }
-            if (!ours) continue;
-            var parts = t.GetComponents<Component>().Where(c => !(c is Transform)).Select(Values);
-            Print("scene " + string.Join("/", path) + (t.gameObject.activeInHierarchy ? " active" : " inactive") + " layer=" + t.gameObject.layer
-                + " pos=" + F(t.position) + " up=" + F(t.up) + (parts.Any() ? " | " + string.Join(" | ", parts) : ""));
+            var tree = root.GetComponentsInChildren<Transform>(true);
+            if (!tree.Any(t => t.name.StartsWith("OctoPack_"))) continue;
+            foreach (var t in tree)
+            {
+                var path = t.name;
+                for (var p = t.parent; p; p = p.parent) path = p.name + "/" + path;
+                var parts = t.GetComponents<Component>().Where(c => !(c is Transform)).Select(Values);
+                Print("scene " + path + (t.gameObject.activeInHierarchy ? " active" : " inactive") + " layer=" + t.gameObject.layer
+                    + " pos=" + F(t.position) + " up=" + F(t.up) + (parts.Any() ? " | " + string.Join(" | ", parts) : ""));
+            }
         }
     }
 
@@ -250,7 +253,8 @@ static class Program
                 + " strength=" + F(l.shadowStrength) + " mask=" + l.cullingMask + " cookie=" + (l.cookie ? l.cookie.name : "none");
             case ReflectionProbe r: return "ReflectionProbe enabled=" + r.enabled + " resolution=" + r.resolution + " size=" + F(r.size);
             case MeshFilter f: return "MeshFilter vertices=" + (f.sharedMesh ? f.sharedMesh.vertexCount : 0);
-            case Renderer r: return r.GetType().Name + " enabled=" + r.enabled + " material=" + (r.sharedMaterial ? r.sharedMaterial.name : "none") + " shadows=" + r.shadowCastingMode;
+            case Renderer r: return r.GetType().Name + " enabled=" + r.enabled + " material=" + (r.sharedMaterial ? r.sharedMaterial.name : "none") + " shadows=" + r.shadowCastingMode
+                + (r.sharedMaterial && r.sharedMaterial.IsKeywordEnabled("_EMISSION") ? " emission=" + F(r.sharedMaterial.GetColor("_EmissionColor")) : "");
             case BoxCollider b: return "BoxCollider enabled=" + b.enabled + " center=" + F(b.center) + " size=" + F(b.size);
             case ParticleSystemForceField p: return "ParticleSystemForceField enabled=" + p.enabled + " range=" + F(p.startRange) + "-" + F(p.endRange);
             case AudioSource a: return "AudioSource clip=" + (a.clip ? a.clip.name : "none") + " playing=" + a.isPlaying + " volume=" + F(a.volume);
