@@ -15,6 +15,9 @@ static class Scene
     }
 
     /// <summary>The y of the object's up vector: 1 when it hangs straight.</summary>
-    internal static float Upright(string line)
-        => float.Parse(Regex.Match(line, @"up=\([^,]+, ([^,]+),").Groups[1].Value, CultureInfo.InvariantCulture);
+    internal static float Upright(string line) => Up(line)[1];
+
+    /// <summary>The object's up vector.</summary>
+    internal static float[] Up(string line)
+        => Regex.Match(line, @"up=\(([^)]+)\)").Groups[1].Value.Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 }
