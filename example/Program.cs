@@ -164,7 +164,13 @@ static class Program
                 break;
             }
             case "scene": Scene(); break;
-            case "place": Print(BackpackPlugin.Instance.Place(player) != null ? "pack placed" : "no pack to place"); break;
+            case "place":
+            {
+                var placed = BackpackPlugin.Instance.Place(player);
+                Print(placed == null ? "no pack to place" : "pack placed with " + placed.Contents.GetAllItems().Count + " items; shown on the pack: "
+                    + string.Join(", ", placed.Accessories.Select(i => i.m_shared.m_name)));
+                break;
+            }
             case "pickup": Print(BackpackPlugin.Instance.PickUp(player) != null ? "pack picked up" : "no placed pack"); break;
             case "menu":
             {

@@ -11,7 +11,7 @@ public class PortableTests
     {
         var output = HostRun.Run("give Wishbone 1 pack OctoPack_addon_LanternArm.Item.v1=1 OctoPack_addon_LanternArm.Equipped.v1=1; give Lantern 1 pack OctoPack_addon_Lantern.Item.v1=1; "
             + "give Resin 2 pack; use 2; wait 0.5; place; wait 0.2; items; scene; wait 600; scene; wait 600; scene; pickup; items");
-        Assert.Contains("pack placed", output);
+        Assert.Contains("pack placed with 3 items; shown on the pack: OctoPack Lantern Arm, OctoPack Lantern", output);
         Assert.Matches(@"OctoPack\.WorldContacts\.v1=C\|.*B\|", output);
         Assert.Contains("OctoPack_PortablePack/OctoPack_Backpack/BackpackSpring/OctoPack_LanternArm/OctoPack_LanternArmFlex/OctoPack_LanternArmHook active", output);
         string hook = Scene.Line(output, 1, "OctoPack_LanternArmHook"), mount = Scene.Line(output, 1, "OctoPack_PortableLanternMount");

@@ -190,7 +190,6 @@ namespace UnityEngine
     {
         bool isEnabled = true;
         public bool enabled { get => isEnabled; set { if (isEnabled == value) return; isEnabled = value; if (this is MonoBehaviour) Engine.Sync(gameObject); } }
-        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -65,7 +65,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : new Color(0, 0, 0, 0);
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? Convert.ToSingle(v) : 0f;
         public void SetInt(string property, int value) => values[property] = value;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
@@ -250,9 +249,7 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; this.renderers = renderers; }
     }
 
     public sealed class LODGroup : Component

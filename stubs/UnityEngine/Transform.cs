@@ -31,8 +31,6 @@ namespace UnityEngine
             if (gameObject != null && !destroyed) Engine.Sync(gameObject);
         }
         public Transform root => parentTransform ? parentTransform.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string childName) => children.Find(c => c.name == childName);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform other) { for (var t = this; t; t = t.parent) if (t == other) return true; return false; }
@@ -55,7 +53,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 

@@ -32,7 +32,7 @@ namespace TMPro
     public enum TextOverflowModes { Overflow = 0 }
 
     public sealed class TMP_FontAsset : ScriptableObject { }
-    public struct VertexGradient { public Color topLeft, topRight, bottomLeft, bottomRight; }
+    public struct VertexGradient { }
 
     public static class TMP_Settings
     {

@@ -30,7 +30,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_shoulderItem, m_hiddenLeftItem, m_hiddenRightItem;
+    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_shoulderItem;
     protected VisEquipment m_visEquipment;
 
     protected override void Awake() { base.Awake(); m_visEquipment = GetComponent<VisEquipment>(); }
@@ -97,14 +97,9 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_shoulderItem);
 
-    /// <summary>Puts the hand items away, remembering them.</summary>
+    /// <summary>Puts the hand items away.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void HideHandItems()
-    {
-        if (m_leftItem == null && m_rightItem == null) return;
-        m_hiddenLeftItem = m_leftItem; m_hiddenRightItem = m_rightItem;
-        UnequipItem(m_leftItem); UnequipItem(m_rightItem);
-    }
+    public void HideHandItems() { UnequipItem(m_leftItem); UnequipItem(m_rightItem); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupEquipment()
@@ -320,7 +315,6 @@ public class SEMan
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
@@ -336,7 +330,7 @@ public class StatusEffect : ScriptableObject
     public float GetDuration() => m_time;
 
     public virtual string GetIconText() => m_ttl > 0f ? GetTimeString(m_ttl - m_time) : "";
-    public virtual string GetTooltipString() => m_tooltip;
+    public virtual string GetTooltipString() => "";
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifyArmorMods(ref float armor) { }

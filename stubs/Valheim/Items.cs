@@ -136,7 +136,6 @@ public class Inventory
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public int m_width, m_height;
     public string m_name;
-    public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
@@ -180,12 +179,11 @@ public class Inventory
             int moved = Math.Min(item.m_stack, other.m_shared.m_maxStackSize - other.m_stack);
             other.m_stack += moved; item.m_stack -= moved;
         }
-        if (item.m_stack <= 0) { Changed(); return true; }
+        if (item.m_stack <= 0) return true;
         var slot = FreeSlot();
         if (slot == null) return false;
         item.m_gridPos = slot.Value;
         m_inventory.Add(item);
-        Changed();
         return true;
     }
 
@@ -194,11 +192,10 @@ public class Inventory
         if (!m_inventory.Contains(item) || amount <= 0) return false;
         item.m_stack -= Math.Min(amount, item.m_stack);
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) { bool removed = m_inventory.Remove(item); if (removed) Changed(); return removed; }
+    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     public bool RemoveItem(string name, int amount)
     {
@@ -211,8 +208,6 @@ public class Inventory
         }
         return amount == 0;
     }
-
-    void Changed() => m_onChanged?.Invoke();
 
     public void Save(ZPackage pkg)
     {
@@ -247,7 +242,6 @@ public class Inventory
             for (int d = 0; d < data; d++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
             m_inventory.Add(item);
         }
-        Changed();
     }
 }
 
