@@ -64,12 +64,15 @@ public class VisualTests
         Assert.Contains("Light enabled=False", Scene.Line(output, 1, "Lantern(Clone)/model/Point light"));
     }
 
-    [Fact]
-    public void MenuPreviewShowsTheCustomModelInsteadOfTheNativeLantern()
+    [Theory]
+    [InlineData("", "RightHand")]
+    [InlineData("; give SwordIron 1; equip 3", "LeftHand")]
+    public void MenuPreviewShowsTheCustomModelInsteadOfTheNativeLantern(string rightHand, string lanternHand)
     {
-        var output = HostRun.Run(LitLantern + "; press F9; menu; wait 0.2; scene");
-        Assert.Contains("OctoPack_MenuLantern/Frame active", Scene.Line(output, 1, "OctoPack_MenuLantern/Frame"));
-        Assert.Contains("Preview/Spine/RightHand/attach(Clone) inactive", Scene.Line(output, 1, "Hand/attach(Clone)"));
+        var output = HostRun.Run(LitLantern + rightHand + "; press F9; wait 0.2; menu; wait 0.2; scene");
+        Assert.Contains($"Preview/Spine/{lanternHand}/OctoPack_MenuLantern/Frame active", Scene.Line(output, 1, "OctoPack_MenuLantern/Frame"));
+        Assert.Contains($"Preview/Spine/{lanternHand}/attach(Clone) inactive", Scene.Line(output, 1, $"{lanternHand}/attach(Clone)"));
+        if (rightHand != "") Assert.Contains("Preview/Spine/RightHand/attach(Clone) active", Scene.Line(output, 1, "RightHand/attach(Clone)"));
     }
 
     [Fact]

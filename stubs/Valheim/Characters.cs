@@ -47,7 +47,8 @@ public class Humanoid : Character
     }
 
     /// <summary>Shields go to the left hand, bows and left-hand two-handers to the left with the right
-    /// hand freed, two-handers to the right with the left freed, weapons, tools and torches to the right.</summary>
+    /// hand freed, two-handers to the right with the left freed, weapons, tools and torches to the right;
+    /// a torch and a one-handed weapon share the hands, the torch in the left.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -60,6 +61,10 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Shield:
                 UnequipItem(m_leftItem, false); if (TwoHanded(m_rightItem)) UnequipItem(m_rightItem, false);
                 m_leftItem = item; break;
+            case ItemDrop.ItemData.ItemType.Torch when m_leftItem == null && m_rightItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon:
+                m_leftItem = item; break;
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon when m_leftItem == null && m_rightItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch:
+                m_leftItem = m_rightItem; m_rightItem = item; break;
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
             case ItemDrop.ItemData.ItemType.Tool:
             case ItemDrop.ItemData.ItemType.Torch:
