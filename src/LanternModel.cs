@@ -161,9 +161,10 @@ namespace OctoPack_addon_Lantern
         }
         internal void SetGlassOpacity(float opacity)
         {
-            opacity=Math.Max(0f,Math.Min(1f,opacity)); if(lastGlassOpacity==opacity) return; lastGlassOpacity=opacity;
-            if(glassMaterial) {Color newTint=glassTint;newTint.a=opacity;glassMaterial.SetColor("_Color",newTint);}
+            opacity=Math.Max(0f,Math.Min(1f,opacity));
             foreach(MeshRenderer glass in glassRenderers) if(glass) glass.enabled=opacity>0f;   // fully removed at slider zero, no invisible blocker
+            if(lastGlassOpacity==opacity) return; lastGlassOpacity=opacity;
+            if(glassMaterial) {Color newTint=glassTint;newTint.a=opacity;glassMaterial.SetColor("_Color",newTint);}
         }
         internal void SetLit(bool lit,bool visible=true)
         {

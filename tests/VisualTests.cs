@@ -44,7 +44,7 @@ public class VisualTests
     public void AuraLanternsGlowCastShadowProxiesAndShowOnOtherPlayers()
     {
         var output = HostRun.Run("give Lantern 1 pack OctoPack_addon_Lantern.Item.v1=1 OctoPack_addon_Lantern.Variant.v1=3; give Eitr 2 pack; use 1; player Ally 3 0 0 2 lit; wait 1; scene; "
-            + "config General ShowOnOtherPlayers false; wait 0.1; scene");
+            + "config General ShowOnOtherPlayers false; wait 0.1; scene; config Appearance GlassOpacity 0; config General ShowOnOtherPlayers true; wait 0.1; scene");
         Assert.Contains("Light enabled=True color=(0.83, 0.64, 1) range=15", Scene.Line(output, 1, "Tester/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/OctoPack_LanternLight"));
         Assert.Contains("emission=(1.75, 1.75, 1.75)", Scene.Line(output, 1, "Tester/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/Crystal"));
         Assert.Contains("OctoPack_ShadowOnlyFrame active", Scene.Line(output, 1, "Tester/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/OctoPack_ShadowOnlyFrame"));
@@ -52,6 +52,7 @@ public class VisualTests
         Assert.Contains("Light enabled=False", Scene.Line(output, 2, "Ally/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/OctoPack_LanternLight"));
         Assert.Contains("MeshRenderer enabled=False", Scene.Line(output, 2, "Ally/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/Crystal"));
         Assert.Contains("Light enabled=True", Scene.Line(output, 2, "Tester/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/OctoPack_LanternLight"));
+        Assert.Contains("MeshRenderer enabled=False", Scene.Line(output, 3, "Ally/OctoPack_Backpack/BedrollSwing/OctoPack_LanternMount/Glass"));
     }
 
     [Fact]
