@@ -92,13 +92,14 @@ static class World
         effect.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ball } };
         Item("Demister", "$item_demister", ItemType.Utility, 1, .5f).GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = effect;
 
-        // A resin candle whose lit state holds a flame.
+        // A resin candle whose lit state holds a flame and the lit wax.
         var candle = Station("Candle_resin", "$piece_candle");
         var fire = candle.AddComponent<Fireplace>();
         fire.m_fuelItem = items["Resin"].GetComponent<ItemDrop>();
         fire.m_enabledObject = new GameObject("_enabled");
         fire.m_enabledObject.transform.SetParent(candle.transform, false);
         Part(fire.m_enabledObject.transform, "flame", Box("candle_flame", new Vector3(.02f, .05f, .02f)));
+        Part(fire.m_enabledObject.transform, "wax", Box("candle_wax", new Vector3(.03f, .08f, .03f)));
         Lamp(fire.m_enabledObject.transform, 4f);
 
         items[BackpackPlugin.PackItemName] = BackpackPlugin.Instance.PackPrefab;

@@ -17,6 +17,7 @@ public class VisualTests
         var light = Scene.Line(output, 1, "OctoPack_LanternMount/OctoPack_LanternLight");
         Assert.Matches(@"Light enabled=True color=\(1, 0.68, 0.3\) range=10 intensity=1\.[34]\d* shadows=Soft strength=0.75 mask=-1 cookie=OctoPack_LanternHousing \| ReflectionProbe enabled=True", light);
         Assert.Contains("OctoPack_ResinCandleFlame active", output);
+        Assert.Contains("MeshRenderer enabled=False", Scene.Line(output, 1, "OctoPack_ResinCandleFlame/wax"));
         Assert.True(Scene.Upright(Scene.Line(output, 2, "BedrollSwing/OctoPack_LanternMount")) < .95f);
         Assert.Equal(1f, Scene.Upright(Scene.Line(output, 3, "BedrollSwing/OctoPack_LanternMount")), 2);
         Assert.Contains("Light enabled=False", Scene.Line(output, 4, "OctoPack_LanternMount/OctoPack_LanternLight"));

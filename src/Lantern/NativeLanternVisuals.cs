@@ -26,7 +26,6 @@ namespace OctoPack_addon_Lantern
                     try
                     {
                         visual = UnityEngine.Object.Instantiate(state, parent, false);
-                        visual.name = "OctoPack_ResinCandleFlame";
                         foreach (var transform in visual.GetComponentsInChildren<Transform>(true)) transform.gameObject.layer = layer;
                         foreach (var behaviour in visual.GetComponentsInChildren<MonoBehaviour>(true)) behaviour.enabled = false;
                         foreach (var component in visual.GetComponentsInChildren<Component>(true))
@@ -61,6 +60,7 @@ namespace OctoPack_addon_Lantern
                                 anchored = true;
                             }
                         }
+                        visual.name = "OctoPack_ResinCandleFlame";
                         float scale = height / .274216f;
                         float nativeScale = .216f * scale;
                         visual.transform.localScale = Vector3.one * nativeScale;
