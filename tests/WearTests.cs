@@ -62,13 +62,14 @@ public class WearTests
     }
 
     [Theory]
-    [InlineData("", "tombstone: Lantern \"OctoPack Lantern\" x1 main type=Torch icon=OctoPack_LanternIcon {OctoPack_addon_Lantern.Item.v1=1, OctoPack_addon_Lantern.Equipped.v1=0")]
-    [InlineData("globalkey DeathKeepEquip; ", "item 1: Lantern \"OctoPack Lantern\" x1 pack equipped")]
-    [InlineData("globalkey DeathDeleteUnequipped; ", "item 1: Lantern \"OctoPack Lantern\" x1 pack equipped")]
-    public void DeathPutsTheLanternAwayUnlessTheWorldKeepsEquipment(string keys, string expected)
+    [InlineData("", "tombstone: Lantern \"OctoPack Lantern\" x1 main type=Torch icon=OctoPack_LanternIcon {OctoPack_addon_Lantern.Item.v1=1, OctoPack_addon_Lantern.Equipped.v1=0", "tombstone: Wishbone \"OctoPack Lantern Arm\" x1 main type=Material")]
+    [InlineData("globalkey DeathKeepEquip; ", "item 1: Lantern \"OctoPack Lantern\" x1 pack equipped", "item 2: Wishbone \"OctoPack Lantern Arm\" x1 pack equipped")]
+    [InlineData("globalkey DeathDeleteUnequipped; ", "item 1: Lantern \"OctoPack Lantern\" x1 pack equipped", "item 2: Wishbone \"OctoPack Lantern Arm\" x1 pack equipped")]
+    public void DeathPutsTheLanternAwayUnlessTheWorldKeepsEquipment(string keys, string expected, string arm)
     {
-        var output = HostRun.Run(keys + Lantern + "; move 1 pack; give Resin 1 pack; use 1; wait 0.1; die; items");
+        var output = HostRun.Run(keys + Lantern + "; move 1 pack; give Resin 1 pack; use 1; give Wishbone 1 pack OctoPack_addon_LanternArm.Item.v1=1 OctoPack_addon_LanternArm.Equipped.v1=1; wait 0.3; die; items");
         Assert.Contains(expected, output);
+        Assert.Contains(arm, output);
     }
 
     [Fact]

@@ -228,6 +228,7 @@ internal static class ArmItems
 
     internal static void BeforeDeath(Player __instance)
     {
+        if (ZoneSystem.instance && (ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathDeleteUnequipped) || ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathKeepEquip))) return;
         foreach (ItemDrop.ItemData item in __instance.GetInventory().GetAllItems())
             if (Is(item))
                 item.m_equipped = false;
