@@ -140,6 +140,7 @@ static class Program
                 zdo.Set("OctoPack_addon_Lantern.Lit.v1", w.Contains("lit"));
                 zdo.Set("OctoPack_addon_Lantern.CarryMode.v1", 1);
                 zdo.Set("OctoPack_addon_LanternArm.Equipped.v1", w.Contains("arm"));
+                if (w.Contains("ability")) zdo.Set("OctoPack.LanternAbility.v1", variant + "|" + (ZNet.instance.GetTime().Ticks / 1e7).ToString("R", Invariant));
                 break;
             }
             case "wall":

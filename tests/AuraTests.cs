@@ -41,6 +41,13 @@ public class AuraTests
     }
 
     [Fact]
+    public void AnAllysAbilityReachesPlayersOutsidePvp()
+    {
+        var output = HostRun.Run("hurt 50; player Eir 3 0 0 1 lit ability; wait 1; status");
+        Assert.Contains("effect Mercy's Embrace: Allies: 50 health over 8 seconds.", Status(output, 1));
+    }
+
+    [Fact]
     public void ActivatedAbilityBlessesShowsBurstAndHudAndCoolsDown()
     {
         var output = HostRun.Run("press RightAlt; " + Skadi + "; press RightAlt; wait 0.5; status; scene; press RightAlt; press LeftShift+L; press RightAlt");

@@ -54,7 +54,7 @@ namespace OctoPack_addon_Lantern
                 if(feedback.TryMark(source,text,age,sourceRig!=null&&sourceRig.EmitterReady,source==p||plugin.OtherPlayers.Value))
                 {try{LanternAbilityVfx.Play(sourceRig,kind);}catch(Exception ex){plugin.LoggerInfo("Ability activation feedback failed; gameplay effect continues: "+ex.Message);}}
                 bool ally=source!=p;
-                if(ally&&(!source.IsPVPEnabled()||!p.IsPVPEnabled()))continue;
+                if(ally&&source.IsPVPEnabled()&&p.IsPVPEnabled())continue;
                 var rig=source.GetComponent<LanternRig>();if(rig==null||!rig.EmitterReady)continue;
                 Vector3 playerCenter=p.transform.position+Vector3.up*1.1f;
                 if(!AuraRules.InRange((playerCenter-rig.EmitterPosition).sqrMagnitude,LanternAura.Radius(source))||!LanternAura.Visible(rig.EmitterPosition,playerCenter))continue;
