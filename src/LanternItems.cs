@@ -207,7 +207,7 @@ internal static class LanternItems
             return;
         }
         string fuel = LanternFuelRules.Name(kind);
-        __result += "\n<color=#ffce72>OctoPack Lantern</color>\n" + (state.NeedsRelight ? "Out — add backpack " + fuel + ", then press L" + (LanternFuelRules.NeedsNearbyLight(kind) ? " near another light." : " to relight anywhere.") :
+        __result += "\n<color=#ffce72>OctoPack Lantern</color>\n" + (state.NeedsRelight ? "Out — add backpack " + fuel + ", then press " + LanternPlugin.Instance.RelightKey.Value + (LanternFuelRules.NeedsNearbyLight(kind) ? " near another light." : " to relight anywhere.") :
             state.Remaining > 0 ? "Loaded fuel: " + Math.Ceiling(state.Remaining / 60d) + " min" : "Ready for first lighting with backpack " + fuel + ".") +
             "\nEquip/unequip by using it from a backpack slot. Relight key: " + LanternPlugin.Instance.RelightKey.Value.ToString();
     }

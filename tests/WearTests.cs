@@ -12,7 +12,7 @@ public class WearTests
     public void EquipsFromAPackSlotAndBurnsRelightsAndExtinguishes()
     {
         var output = HostRun.Run(Lantern + "; give Resin 2 pack; use 1; move 1 pack; use 1; wait 0.2; items; zdo; wait 600; items; wait 600; press L; "
-            + "light 3 0 0; give Resin 5 pack; press L; zdo; press LeftShift+L; tooltip 1; items; use 1; zdo; items; save");
+            + "light 3 0 0; give Resin 5 pack; press L; zdo; press LeftShift+L; tooltip 1; config General RelightKey K; tooltip 1; items; use 1; zdo; items; save");
         Assert.Contains("MESSAGE: Put the lantern in an unlocked OctoPack slot first.", output);
         Assert.Contains("MESSAGE: Lantern equipped. F9 switches to off-hand.", output);
         Assert.Contains("item 1: Lantern \"OctoPack Lantern\" x1 pack equipped", output);
@@ -23,6 +23,7 @@ public class WearTests
         Assert.Contains("MESSAGE: Lantern relit.", output);
         Assert.Contains("MESSAGE: Lantern extinguished.", output);
         Assert.Contains("Out — add backpack resin, then press L near another light.", output);
+        Assert.Contains("Out — add backpack resin, then press K near another light.", output);
         Assert.Contains("OctoPack_addon_Lantern.Equipped.v1=1, OctoPack_addon_Lantern.Fuel.v1=599.8", output);
         Assert.Contains("OctoPack_addon_Lantern.Equipped.v1=0, OctoPack_addon_Lantern.Fuel.v1=599.8", output);
         Assert.Contains("published variant=0 equipped=False lit=False carry=0", output);
