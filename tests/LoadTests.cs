@@ -32,7 +32,7 @@ public class LoadTests
         File.WriteAllText(Path.Combine(config, "OctoPack_addon_LanternArm.cfg"), "[Placement]\nPostHeight = 1.1\n");
         HostRun.Run("wait 0.2", config);
         var text = File.ReadAllText(Path.Combine(config, "OctoPack_addon_Lantern.cfg"));
-        foreach (var line in new[] { "RangeMetres = 7", "Strength4 = 0.33", "FlickerSpeed = 15", "Mass = 0.1", "BalanceRevision = 1", "PostHeight = 1.1", "ImportedLegacyConfig = true" })
+        foreach (var line in new[] { "RangeMetres = 7", "Strength4 = 0.33", "FlickerSpeed = 15", "Mass = 0.1", "BalanceRevision = 1", "PostHeight = 1.1", "ImportedLegacyConfig = true", "Standard = 0.3", "HeimdallsWard = 0.3" })
             Assert.Contains("\n" + line + "\n", text);
         Assert.DoesNotContain("\nShadowStrength =", text);
         Assert.DoesNotContain("\nSharpShadows =", text);

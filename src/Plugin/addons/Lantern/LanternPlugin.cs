@@ -80,6 +80,7 @@ namespace OctoPack_addon_Lantern
                 LanternShadowStrength[i] = BakedDefaults.Bind(Config, "01 Lantern Shadow Strength", shadowSections[i], defaultShadow,
                     new ConfigDescription("Soft realtime shadow strength for " + LanternVariants.Names[i] + ". 0 = no shadow darkness; 1 = full strength. Applies to all shadows cast by this lantern light.",
                         new AcceptableValueRange<float>(0f, 1f)));
+            if (oldShadow.Value != (float)oldShadow.DefaultValue) foreach (var strength in LanternShadowStrength) strength.Value = defaultShadow;
             Config.Remove(oldShadow.Definition);
             var oldSharp = Config.Bind("00 Lighting Controls", "SharpShadows", false, "Removed: all lanterns use soft shadows.");
             Config.Remove(oldSharp.Definition);
