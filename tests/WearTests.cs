@@ -41,8 +41,10 @@ public class WearTests
     [Fact]
     public void WantedLanternInAPackSlotIsActivatedAgain()
     {
-        var output = HostRun.Run("give Lantern 1 pack OctoPack_addon_Lantern.Item.v1=1 OctoPack_addon_Lantern.Equipped.v1=1 OctoPack_addon_Lantern.Fuel.v1=120|0; wait 0.1; items; move 1 main; wait 0.1; items");
+        var output = HostRun.Run("give Lantern 1 pack OctoPack_addon_Lantern.Item.v1=1 OctoPack_addon_Lantern.Equipped.v1=1 OctoPack_addon_Lantern.Fuel.v1=120|0; wait 0.1; items; "
+            + "config General Enabled false; wait 0.1; config General Enabled true; wait 0.1; items; move 1 main; wait 0.1; items");
         Assert.Contains("item 1: Lantern \"OctoPack Lantern\" x1 pack equipped", output);
+        Assert.Contains("item 1: Lantern \"OctoPack Lantern\" x1 pack equipped", output.Substring(output.IndexOf("config General Enabled true")));
         Assert.Contains("item 1: Lantern \"OctoPack Lantern\" x1 main type=Torch", output);
     }
 

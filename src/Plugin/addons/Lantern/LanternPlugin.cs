@@ -387,7 +387,7 @@ namespace OctoPack_addon_Lantern
                     Notice("Lantern wearer shadows " + (ExcludeWearerShadows.Value ? "excluded" : "enabled") + ".");
                 }
                 foreach (var item in p.GetInventory().GetAllItems()) { LanternItems.Decorate(item); if (LanternItems.Marked(item)) item.m_equipped = IsActive(item); }
-                if (!Enabled.Value || p.IsDead()) { Deactivate(); return; }
+                if (!Enabled.Value || p.IsDead()) { var wanted = lamp; Deactivate(); if (wanted != null) wanted.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; return; }
                 if (lamp != null && !CanEquip(p, lamp)) Deactivate();
                 if (pendingBackpackReturn != null)
                 {
