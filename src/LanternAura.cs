@@ -259,7 +259,7 @@ internal static class LanternFuelRules
     internal static bool NeedsNearbyLight(int kind) { return kind == 0; }
     internal static FuelState Decode(string text, int kind) { return FuelState.Decode(text, Duration(kind)); }
     internal static string Instructions(int kind)
-    { return !WispRules.IsAura(kind) ? "One resin lasts 10 minutes. Press L near another light to relight." : "One refined Eitr from your inventory lasts 25 minutes. Press L to relight anywhere."; }
+    { return !WispRules.IsAura(kind) ? "One resin lasts 10 minutes. Press L near another light to relight." : "One refined Eitr from your backpack slots lasts 25 minutes. Press L to relight anywhere."; }
 }
 
 internal static class LanternGlass

@@ -18,6 +18,7 @@ public class ItemTests
         Assert.Contains("nothing crafted", output);
         Assert.Contains("crafted item 1: Lantern \"Thor's Fury\" x1 main type=Torch icon=OctoPack_LanternIcon {OctoPack_addon_Lantern.Variant.v1=2, OctoPack_addon_Lantern.Item.v1=1, OctoPack_addon_Lantern.Fuel.v1=0|0, OctoPack_addon_Lantern.Equipped.v1=0}", output);
         Assert.Contains("Ready for first lighting with backpack refined Eitr.", output);
+        Assert.Contains("Uses refined Eitr from your backpack slots. One refined Eitr from your backpack slots lasts 25 minutes.", output);
         Assert.DoesNotContain("item 2:", output.Substring(output.LastIndexOf("craft Recipe_OctoPack_AuraLantern_2")));
     }
 
@@ -30,6 +31,7 @@ public class ItemTests
         Assert.Contains("equipped: False", output);
         Assert.Contains("OctoPack_addon_Lantern.Item.v1=1, OctoPack_addon_Lantern.Fuel.v1=300|0}", output);
         Assert.Contains("Loaded fuel: 5 min", output);
+        Assert.Contains("A resin-fed hanging lantern. Equip using an unlocked backpack slot.", output);
     }
 
     [Fact]

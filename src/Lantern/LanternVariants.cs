@@ -82,11 +82,11 @@ namespace OctoPack_addon_Lantern
                   + "stays softly blue, gently bobs in the cage centre and casts only a tiny light. No fuel "
                   + "required. The radius stays 25 metres on the lantern arm. No activated ability."
                 : k == 0
-                    ? "A resin-fed hanging lantern. Equip using a belt hook or an unlocked backpack slot."
+                    ? "A resin-fed hanging lantern. Equip using an unlocked backpack slot."
                     : $"{Names[k]} grants nearby players {Effects[k]} while lit. Solid objects block its aura. "
                       + "Press the configured ability key (default Right Alt) to activate its special blessing. "
                       + "Mount on the lantern arm for increased strength and range. Identical effects do not stack. "
-                      + "Uses refined Eitr from your inventory.";
+                      + "Uses refined Eitr from your backpack slots.";
         #endregion
 
         #region Resources
