@@ -1,435 +1,477 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
-using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using HarmonyLib;
 using OctoPack;
+using OctoPack_addon_LanternArm;
+using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
-namespace OctoPack_addon_Lantern;
-internal sealed class WearerLightFilter : System.IDisposable
+using UnityEngine.UI;
+
+namespace OctoPack_addon_Lantern
 {
-  private static float nextMaskScan;
-  private static readonly List<WearerLightFilter> live = [];
-  private static readonly Dictionary<UnityEngine.Component, Mask> masks = [];
-
-  private readonly Player wearer;
-  private readonly Dictionary<GameObject,int> objects = [];
-  internal readonly int Layer;
-  internal int SourceMask;
-  private float nextScan;
-  private bool disposed;
-  internal int Bit => 1 << Layer;
-
-  private WearerLightFilter(Player player,int layer)
-  {
-    wearer = player;
-    Layer = layer;
-    live.Add(this);
-  }
-
-  internal static WearerLightFilter TryCreate(Player player)
-  {
-    var used = 0;
-    foreach(var transform in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include,FindObjectsSortMode.None))
+    [BepInDependency("OctoPack", "1.7.2")]
+    [BepInIncompatibility("Evtemex.BackpackLantern")]
+    [BepInPlugin("OctoPack_addon_Lantern", "OctoPack_addon_Lantern", "1.2.3")]
+    public sealed class LanternPlugin : BaseUnityPlugin
     {
-      used |= 1 << transform.gameObject.layer;
-    }
+        internal static LanternPlugin Instance;
+        private Plugin integratedArm;
+        internal ConfigEntry<bool> BumpMaps, AuraShadowProxy;
+        internal readonly ConfigEntry<float>[] LanternShadowStrength = new ConfigEntry<float>[7];
+        internal ConfigEntry<float> BumpStrength, AuraShadowProxyScale, Range, Intensity, Mass, Drag, Length, Response, Limit, VisualSmoothing,
+            AccelerationSmoothing, ModelHeight, GlassOpacity, CastLightMultiplier, SizeMultiplier, WearerFillMultiplier, HousingShadowStrength, FlickerAmount, FlickerSpeed,
+            CrystalGlow;
+        internal ConfigEntry<bool> Enabled, Shadows, AllShadowLayers, Reflections, OtherPlayers, ExcludeWearerShadows, Flicker, UseResinCandleFlame;
+        internal ConfigEntry<int> ProbeResolution;
+        internal ConfigEntry<float> ProbeInterval;
+        internal ConfigEntry<float> WispBrightness;
+        internal ConfigEntry<Vector3> Offset, HandOffset;
+        internal ConfigEntry<KeyboardShortcut> ExtinguishKey, RelightKey, ShadowToggleKey, CarryModeKey;
+        internal const string NetEquipped = "OctoPack_addon_Lantern.Active.v1", NetLit = "OctoPack_addon_Lantern.Lit.v1", NetCarryMode = "OctoPack_addon_Lantern.CarryMode.v1";
+        private bool handMode, handTransition;
+        private ItemDrop.ItemData pendingBackpackReturn;
+        private ItemDrop.ItemData lamp;
+        private FuelState fuel;
+        private Player owner;
+        private Harmony harmony;
+        private float nextScan, nextSave;
+        private bool failed;
+        private static readonly FieldInfo RightField = AccessTools.Field(typeof(Humanoid), "m_rightItem"), LeftField = AccessTools.Field(typeof(Humanoid), "m_leftItem"); internal ItemDrop.ItemData Lamp { get { return lamp; } } internal bool IsActive(ItemDrop.ItemData item) { return item != null && item == lamp && LanternItems.Wanted(item); }
 
-    foreach(var mine in live) used |= mine.Bit;
-    for(var layer = 30;layer >= 16;layer--)
-    {
-      if((used & (1 << layer)) != 0 || !string.IsNullOrEmpty(LayerMask.LayerToName(layer))) continue;
-      var created = new WearerLightFilter(player,layer);
-      try { created.Refresh(); } catch { created.Dispose(); throw; }
-      LanternPlugin.Instance.LoggerInfo($"Lantern wearer-only filtering using render layer {layer} for {player.name}");
-      return created;
-    }
-    LanternPlugin.Instance.LoggerInfo("No unused unnamed render layer available; lantern keeps normal shadows. Other lights remain unchanged.");
-    return null;
-  }
-
-  internal void Tick()
-  {
-    if(Time.realtimeSinceStartup < nextScan) return;
-    nextScan = Time.realtimeSinceStartup + 0.5f;
-    Refresh();
-  }
-
-  private void Refresh()
-  {
-    if(!wearer) return;
-    foreach(var renderer in wearer.GetComponentsInChildren<Renderer>(true))
-    {
-      var gameObject = renderer.gameObject;
-      if(renderer.GetComponent<LanternHousing>() || renderer.GetComponent<LanternShadowProxyMember>() || objects.ContainsKey(gameObject)) continue;
-      var physics = false;
-      foreach(var component in gameObject.GetComponents<Component>())
-      {
-        if(!component) continue;
-        var type = component.GetType();
-        var name = type.Name;
-        if(name.EndsWith("Collider",StringComparison.Ordinal) || name == "Rigidbody" || component is Character) { physics = true; break; }
-      }
-      if(physics) { LanternPlugin.Instance.LoggerInfo($"Lantern shadow filter skipped physics renderer {gameObject.name}"); continue; }
-      objects.Add(gameObject,gameObject.layer);
-      SourceMask |= 1 << gameObject.layer;
-      gameObject.layer = Layer;
-    }
-    if(Time.realtimeSinceStartup >= nextMaskScan)
-    {
-      nextMaskScan = Time.realtimeSinceStartup + 1f;
-      SynchronizeMasks();
-    }
-  }
-
-  private static bool CustomLamp(Component component) => component.gameObject.name == "OctoPack_LanternLight" || component.gameObject.name == "OctoPack_LanternWearerLight";
-
-  private static void SynchronizeMasks()
-  {
-    foreach(var found in UnityEngine.Object.FindObjectsByType(LanternLight.EngineType("Light"),FindObjectsInactive.Include,FindObjectsSortMode.None))
-    {
-      if(found is Component light && light && !CustomLamp(light)) UpdateMask(light);
-    }
-    foreach(var found in UnityEngine.Object.FindObjectsByType(LanternLight.EngineType("Camera"),FindObjectsInactive.Include,FindObjectsSortMode.None))
-      if(found is Component camera && camera) UpdateMask(camera);
-  }
-
-  private static void UpdateMask(Component target)
-  {
-    if(!masks.TryGetValue(target,out var mask))
-    {
-      var original = LanternLight.Get(target,"cullingMask");
-      if(original == null) return;
-      mask = new Mask { Target = target, Original = Convert.ToInt32(original) };
-      masks.Add(target,mask);
-    }
-    var current = Convert.ToInt32(LanternLight.Get(target,"cullingMask"));
-    var owned = 0;
-    var desired = 0;
-    foreach(var mine in live)
-    {
-      owned |= mine.Bit;
-      if((mask.Original & mine.SourceMask) != 0) desired |= mine.Bit;
-    }
-    LanternLight.Set(target,"cullingMask",WearerMaskPolicy.Apply(current,owned,desired));
-  }
-
-  public void Dispose()
-  {
-    if(disposed) return;
-    disposed = true;
-    foreach(var renderer in objects)
-      if(renderer.Key && renderer.Key.layer == Layer) renderer.Key.layer = renderer.Value;
-    objects.Clear();
-    live.Remove(this);
-    foreach(var mask in masks.Values)
-    {
-      if(!mask.Target) continue;
-      var current = Convert.ToInt32(LanternLight.Get(mask.Target,"cullingMask"));
-      LanternLight.Set(mask.Target,"cullingMask",WearerMaskPolicy.Apply(current,Bit,mask.Original));
-    }
-    if(live.Count == 0) masks.Clear();
-    else SynchronizeMasks();
-  }
-
-  private sealed class Mask
-  {
-    internal UnityEngine.Component Target;
-    internal int Original;
-  }
-}
-
-internal static class WearerMaskPolicy
-{
-  internal static int Apply(int current,int ownedBits,int desired) => (current & ~ownedBits) | (desired & ownedBits);
-  internal static int World(int bit) => ~bit;
-}
-
-internal static class WispCage
-{
-  private const string Arg = "OctoPack_addon_Lantern.WispCage";
-  internal static Material Load(Transform parent,int layer,float height,List<Vector3> contacts,List<UnityEngine.Object> owned,Material loadedMaterial)
-  {
-    Material primary = null;
-    using(var stream = typeof(WispCage).Assembly.GetManifestResourceStream(Arg) ?? throw new FileNotFoundException("Approved wisp cage resource missing"))
-    using(var read = new BinaryReader(stream))
-    {
-      if(read.ReadInt32() != 0x5753504C || read.ReadInt32() != 1) throw new InvalidDataException("Wisp cage format");
-      var reference = read.ReadSingle();
-      var scale = height / reference;
-      var materials = read.ReadInt32();
-      if(reference < 0.30f || reference > 0.35f || materials != 6) throw new InvalidDataException("Wisp cage dimensions/materials");
-      for(var m = 0;m < materials;m++)
-      {
-        var name = read.ReadString();
-        var color = new Color(read.ReadSingle(),read.ReadSingle(),read.ReadSingle(),read.ReadSingle());
-        var metallic = read.ReadSingle();
-        var smoothness = read.ReadSingle();
-        var bump = read.ReadSingle();
-        var material = LanternMaterial.Opaque(loadedMaterial,"OctoPack_Wisp_" + name); owned.Add(material);
-        primary ??= material;
-        material.SetColor("_Color",color); material.SetFloat("_Metallic",metallic); material.SetFloat("_Glossiness",1f-smoothness);
-        var albedo = Image(read,false,false,owned);
-        var normal = Image(read,true,true,owned);
-        var roughness = Image(read,true,false,owned);
-        if(albedo) material.mainTexture = albedo;
-        if(normal)
+        private void Awake()
         {
-          material.SetTexture("_BumpMap",normal); material.SetFloat("_BumpScale",LanternPlugin.Instance.BumpMaps.Value ? bump : 0f); material.EnableKeyword("_NORMALMAP");
+            Instance = this;
+            LegacyMigration.Config(Config);
+            LanternAura.Configure(Config); LanternAbilities.Configure(Config);
+            LanternColliderFit.HeightFor = item => Instance && Instance.Enabled.Value && LanternItems.Marked(item.m_itemData) ? Instance.EffectiveHeight * BackpackBridge.PackScale() : 0f;
+            LanternColliderFit.Log = text => Logger.LogInfo(text);
+            CastLightMultiplier = Number("00 Lighting Controls", "CastLightBrightness", 0.7f, 0f, 2f, "Cast-light multiplier. Default 0.7 makes Lighting / Intensity settings 30 percent dimmer. 1 restores the previous brightness. Does not change crystal glow or aura range.");
+            WispBrightness = Number("Wisp Lantern", "CastLightBrightness", 0.37f, 0f, 2f, "Wisp-only cast-light multiplier while lit. Default 0.37 replaces the global cast-light multiplier for this lantern. Resting blue glow remains very dim and does not clear mist.");
+            AllShadowLayers = Config.Bind("00 Lighting Controls", "IncludeAllShadowLayers", true, "Include every render layer and disable the optional wearer-shadow exclusion/fill light while enabled.");
+            AuraShadowProxy = Config.Bind("00 Lighting Controls", "AuraShadowProxy", true, "Experimental enlarged invisible cage, visible only to its own light. Real lantern is excluded from its own light. Re-equip after changing. Requires two unused unnamed layers per lantern; safely falls back when unavailable.");
+            AuraShadowProxyScale = Number("00 Lighting Controls", "AuraShadowProxyScale", 3f, 1f, 6f, "Shadow-only cage enlargement about the centered emitter. Does not resize visible lantern. Re-equip after changing.");
+            BumpMaps = BakedDefaults.Bind(Config, "SurfaceDetail", "LanternBumpMaps", true, "Normal maps for forged iron, leather and wick. Glass and flame are untouched. Uses the existing Standard shader.");
+            BumpStrength = Number("SurfaceDetail", "LanternBumpStrength", 0.28f, 0f, 1.5f, "Normal-map strength. Zero disables it; changes apply after config reload without re-equipping.");
+            Enabled = BakedDefaults.Bind(Config, "General", "Enabled", true, "Enable the separate lantern add-on.");
+            OtherPlayers = BakedDefaults.Bind(Config, "General", "ShowOnOtherPlayers", true, "Render lantern state published by players with this add-on.");
+            ExtinguishKey = Config.Bind("General", "ExtinguishKey", new KeyboardShortcut(KeyCode.L, KeyCode.LeftShift), "Extinguish the equipped lantern without losing remaining fuel. Default Shift+L accepts either Shift key. Aura and wisp lanterns can be relit anywhere.");
+            RelightKey = BakedDefaults.Bind(Config, "General", "RelightKey", new KeyboardShortcut(KeyCode.L), "Ignite the equipped lantern. Aura lanterns light anywhere using refined Eitr in backpack slots (25 minutes each); standard lanterns need resin in backpack slots and another light within 10m. Wisp lanterns need no fuel or nearby light.");
+            ExcludeWearerShadows = BakedDefaults.Bind(Config, "Lighting", "ExcludeWearerShadows", false, "Exclude each lantern wearer and attached equipment from that lantern only; other lights retain their shadows. Uses an unused render layer and a shadowless wearer light. Falls back to normal shadows if no layer is available.");
+            ShadowToggleKey = BakedDefaults.Bind(Config, "General", "ShadowToggleKey", new KeyboardShortcut(KeyCode.KeypadMultiply), "Toggle wearer-only lantern shadow exclusion. Default: numpad *, also Shift+8 on the main keyboard.");
+            CarryModeKey = BakedDefaults.Bind(Config, "General", "CarryModeKey", new KeyboardShortcut(KeyCode.F9), "Switch the equipped lantern between its backpack mount and left hand. Default F9.");
+            if (CarryModeKey.Value.Equals(new KeyboardShortcut(KeyCode.F9, KeyCode.LeftShift)) || CarryModeKey.Value.Equals(new KeyboardShortcut(KeyCode.F9, KeyCode.RightShift)))
+                CarryModeKey.Value = new KeyboardShortcut(KeyCode.F9);
+            HandOffset = BakedDefaults.Bind(Config, "Placement", "HandGripOffset", Vector3.zero, "Lantern hinge offset in left-hand bone coordinates. Adjustable without changing its fuel or item.");
+            Offset = BakedDefaults.Bind(Config, "Placement", "BedrollStrapOffset", Vector3.zero, "Extra offset from the left bedroll strap, in moving bedroll coordinates. Zero seats the leather hanger on the actual strap.");
+            ModelHeight = Number("Placement", "LanternHeightMetres", 0.24f, 0.1f, 0.5f, "Lantern model height in backpack coordinates.");
+            SizeMultiplier = Number("Appearance", "SizeMultiplier", 1.25f, 0.5f, 3f, "Global lantern enlargement, applied consistently to backpack, hand, preview and dropped models. Default 1.25 is 25 percent larger.");
+            CrystalGlow = Number("Appearance", "CrystalGlow", 4f, 0f, 10f, "Emission brightness of lit aura crystal, with a 0.50 visual gain to soften the glow. Zero disables crystal glow; does not change area light intensity. Extinguished crystals remain dark with their texture visible.");
+            GlassOpacity = Number("Appearance", "GlassOpacity", 0.05f, 0f, 1f, "Glass opacity: 0 hides the panes, 1 is fully opaque. Lower values make the glass clearer. Applies to lanterns you see, including other players, without re-equipping.");
+            UseResinCandleFlame = BakedDefaults.Bind(Config, "Appearance", "UseResinCandleFlame", true, "Use the loaded resin candle flame visual, with its extra lights disabled. Falls back to the custom flame if unavailable.");
+            var oldShadow = Config.Bind("Lighting", "ShadowStrength", 0.75f, "Legacy shadow strength.");
+            float defaultShadow = Mathf.Clamp01(oldShadow.Value);
+            string[] shadowSections = { "Standard", "EirsMercy", "ThorsFury", "MimirsWisdom", "SkadisStride", "HeimdallsWard", "WispLantern" };
+            for (int i = 0; i < shadowSections.Length; i++)
+                LanternShadowStrength[i] = BakedDefaults.Bind(Config, "01 Lantern Shadow Strength", shadowSections[i], defaultShadow,
+                    new ConfigDescription("Soft realtime shadow strength for " + LanternVariants.Names[i] + ". 0 = no shadow darkness; 1 = full strength. Applies to all shadows cast by this lantern light.",
+                        new AcceptableValueRange<float>(0f, 1f)));
+            if (oldShadow.Value != (float)oldShadow.DefaultValue) foreach (var strength in LanternShadowStrength) strength.Value = defaultShadow;
+            Config.Remove(oldShadow.Definition);
+            var oldSharp = Config.Bind("00 Lighting Controls", "SharpShadows", false, "Removed: all lanterns use soft shadows.");
+            Config.Remove(oldSharp.Definition);
+            Config.Save();
+            Flicker = BakedDefaults.Bind(Config, "Lighting", "Flicker", true, "Subtle flame brightness variation using Valheim's LightFlicker waveform. Respects Reduce Flashing Lights.");
+            FlickerAmount = Number("Lighting", "FlickerAmount", 0.1f, 0f, 0.3f, "Maximum fractional brightness variation. Default 0.10 matches the LightFlicker class default, not an inspected prefab value.");
+            FlickerSpeed = Number("Lighting", "FlickerSpeed", 10f, 1f, 20f, "Brightness variation speed. Uses the supplied lantern profile default.");
+            HousingShadowStrength = Number("Lighting", "HousingShadowStrength", 0.1f, 0f, 1f, "Standard lantern baked frame-shadow strength. Aura lanterns use their individual settings under 01 Lantern Shadow Strength.");
+            WearerFillMultiplier = Number("Lighting", "WearerFillIntensityMultiplier", 0f, 0f, 1f, "Optional extra wearer light in exclusion mode. Default 0 prevents the added-light brightness jump. Higher values may affect surroundings in deferred rendering; main intensity is never changed by the shadow toggle.");
+            Range = Number("Lighting", "RangeMetres", 10f, 2f, 25f, "Realtime point-light range.");
+            Intensity = Number("Lighting", "Intensity", 2f, 0.1f, 8f, "Warm lantern brightness.");
+            Shadows = BakedDefaults.Bind(Config, "Lighting", "RealtimeShadows", true, "Soft realtime shadows. Game shadow quality and material support still apply.");
+            Reflections = BakedDefaults.Bind(Config, "Lighting", "RealtimeReflections", true, "Local-player realtime reflection probe. Uses existing reflective materials; does not force every surface to reflect.");
+            ProbeInterval = Number("Lighting", "ReflectionUpdateSeconds", 2f, 0.5f, 15f, "Probe refresh interval; faces are time-sliced to spread GPU work.");
+            ProbeResolution = BakedDefaults.Bind(Config, "Lighting", "ReflectionResolution", 128, "Reflection cubemap resolution, snapped to 64/128/256. Local player only.");
+            Mass = Number("Physics", "Mass", 0.18f, 0.025f, 2f, "Cosmetic mass using the backpack's exact CharmPendulum solver.");
+            Drag = Number("Physics", "Drag", 0.6f, 0.02f, 2f, "Air/leather damping.");
+            Length = Number("Physics", "PendulumLength", 0.12f, 0.025f, 0.25f, "Effective center-of-mass distance.");
+            Response = Number("Physics", "MovementResponse", 1.6f, 0f, 4f, "Movement acceleration multiplier.");
+            Limit = Number("Physics", "SwingLimitDegrees", 45f, 5f, 75f, "Maximum swing from world down.");
+            VisualSmoothing = Number("Physics", "VisualSmoothingSeconds", 0.04f, 0.005f, 0.2f, "Rendered swing smoothing.");
+            AccelerationSmoothing = Number("Physics", "AccelerationSmoothingSeconds", 0.1f, 0.02f, 0.5f, "Anchor acceleration smoothing.");
+            if (Application.isBatchMode) { Logger.LogInfo("Client-only lantern add-on; no headless server work."); return; }
+            try
+            {
+                harmony = new Harmony("OctoPack_addon_Lantern");
+                Patch(typeof(Humanoid), "UseItem", "Use");
+                Patch(typeof(Humanoid), "EquipItem", "Equip");
+                Patch(typeof(Humanoid), "UnequipItem", "Unequip");
+                Patch(typeof(Humanoid), "IsItemEquiped", null, "IsEquipped");
+                Patch(typeof(Humanoid), "HideHandItems", "BeforeStow");
+                Patch(typeof(ObjectDB), "Awake", null, "DatabaseReady");
+                Patch(typeof(ObjectDB), "CopyOtherDB", null, "DatabaseReady");
+                Patch(typeof(ZNetScene), "Awake", null, "DatabaseReady");
+                Patch(typeof(Player), "GetAvailableRecipes", "Discover");
+                harmony.Patch(AccessTools.Method(typeof(Inventory), "Load", new[] { typeof(ZPackage) }),
+                    null, new HarmonyMethod(typeof(LanternPlugin), "LoadedInventory"));
+                harmony.Patch(AccessTools.Method(typeof(Inventory), "Load", new[] { typeof(ZPackage), typeof(bool) }),
+                    null, new HarmonyMethod(typeof(LanternPlugin), "LoadedInventory"));
+                Patch(typeof(VisEquipment), "UpdateVisuals", null, "PreviewVisuals");
+                Patch(typeof(ItemDrop), "Start", null, "WorldItem");
+                Patch(typeof(ItemDrop), "Load", null, "WorldItem");
+                Patch(typeof(ItemDrop), "DropItem", null, "DroppedItem");
+                var craft = AccessTools.Method(typeof(InventoryGui), "DoCrafting", null, null);
+                harmony.Patch(craft, new HarmonyMethod(typeof(LanternItems), "BeforeCraft"), new HarmonyMethod(typeof(LanternItems), "AfterCraft"));
+                var getTooltip = typeof(ItemDrop.ItemData).GetMethods().Single(m => m.Name == "GetTooltip" && !m.IsStatic);
+                harmony.Patch(getTooltip, null, new HarmonyMethod(typeof(LanternItems), "Tooltip"));
+                harmony.Patch(AccessTools.Method(typeof(Player), "Save"), new HarmonyMethod(typeof(LanternPlugin), "Save"));
+                harmony.Patch(AccessTools.Method(typeof(Player), "CreateTombStone"),
+                    new HarmonyMethod(typeof(LanternPlugin), "BeforeDeath") { priority = Priority.Normal, after = new[] { "OctoPack.Inventory" } });
+                LanternAura.Install(harmony);
+                Logger.LogInfo("Lantern add-on hooks ready. Existing backpack DLL remains unchanged.");
+            }
+            catch (Exception e)
+            { failed = true; harmony?.UnpatchAll(harmony.Id); Logger.LogError("Lantern hooks failed: " + e); }
         }
-        if(roughness) { material.SetTexture("_MetallicGlossMap",roughness); material.EnableKeyword("_METALLICGLOSSMAP"); material.SetFloat("_GlossMapScale",1f); }
-        var vertexCount = read.ReadInt32();
-        if(vertexCount < 1 || vertexCount > 65535) throw new InvalidDataException("Wisp vertex count");
-        var vertices = new Vector3[vertexCount];
-        var normals = new Vector3[vertexCount];
-        var uv = new Vector2[vertexCount];
-        for(var v = 0;v < vertexCount;v++)
+        private void Start()
         {
-          vertices[v] = new Vector3(read.ReadSingle(),read.ReadSingle(),read.ReadSingle()) * scale;
-          normals[v] = new Vector3(read.ReadSingle(),read.ReadSingle(),read.ReadSingle());
-          uv[v] = new Vector2(read.ReadSingle(),read.ReadSingle());
+            if (failed || Application.isBatchMode) return;
+            PortableLanterns.Initialize();
+            try { LanternAbilityVfx.WarmAudio(); }
+            catch (Exception problem) { Logger.LogWarning("Ability sound preparation deferred: " + problem.Message); }
+            if (Chainloader.PluginInfos.ContainsKey("OctoPack_addon_LanternArm"))
+            {
+                Logger.LogWarning("Standalone Lantern Arm DLL detected. Its arm is retained for this session; close Valheim and remove OctoPack_addon_LanternArm.dll to use the integrated arm. Keep the old config for automatic import.");
+                return;
+            }
+            try
+            {
+                integratedArm = gameObject.AddComponent<Plugin>();
+                integratedArm.Initialize(Config, Logger);
+            }
+            catch (Exception problem)
+            {
+                if (integratedArm) { integratedArm.Shutdown(); Destroy(integratedArm); }
+                Logger.LogError("Integrated arm initialization failed; lantern remains available: " + problem);
+            }
         }
-        var indexCount = read.ReadInt32();
-        if(indexCount < 3 || indexCount > 60000 || indexCount % 3 != 0) throw new InvalidDataException("Wisp triangle count");
-        var triangles = new int[indexCount];
-        for(var i = 0;i < indexCount;i++) { triangles[i] = read.ReadInt32();
-          if(triangles[i] < 0 || triangles[i] >= vertexCount) throw new InvalidDataException("Wisp triangle index"); }
-        var colors = new Color32[vertexCount];
-        for(var c = 0;c < vertexCount;c++) colors[c] = new Color32(255,255,255,255);
-        var mesh = new Mesh { name = "OctoPack_Wisp_" + name };
-        mesh.vertices = vertices; mesh.normals = normals; mesh.uv = uv; mesh.triangles = triangles; mesh.colors32 = colors;
-        mesh.RecalculateTangents(); mesh.RecalculateBounds(); owned.Add(mesh);
-        var part = new GameObject(mesh.name) { layer = layer };
-        part.transform.SetParent(parent,false); part.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var render = part.AddComponent<MeshRenderer>(); render.sharedMaterial = material; render.shadowCastingMode = ShadowCastingMode.TwoSided; part.AddComponent<LanternHousing>();
-      }
-      if(stream.Position != stream.Length) throw new InvalidDataException("Trailing wisp cage bytes");
-      foreach(var h in new[]{-0.100f,-0.200f,-0.280f,-0.3290f}) for(var i = 0;i < 12;i++)
-      {
-        var a = i * Mathf.PI / 6f; var r = h < -0.30f ? 0.040f : 0.085f;
-        contacts.Add(new Vector3(Mathf.Cos(a) * r,h,Mathf.Sin(a) * r) * scale);
-      }
+        private ConfigEntry<float> Number(string section, string name, float value, float lo, float hi, string text)
+            { return BakedDefaults.Bind(Config, section, name, value, new ConfigDescription(text, new AcceptableValueRange<float>(lo, hi))); }
+        private void Patch(Type t, string name, string prefix = null, string postfix = null)
+        {
+            MethodInfo method = AccessTools.Method(t, name); if (method == null) throw new MissingMethodException(t.Name, name);
+            harmony.Patch(method, prefix == null ? null : new HarmonyMethod(typeof(LanternPlugin), prefix) { priority = Priority.First },
+                postfix == null ? null : new HarmonyMethod(typeof(LanternPlugin), postfix));
+        }
+
+        internal bool CanEquip(Player p, ItemDrop.ItemData item) { return BackpackBridge.InBackpack(p, item); }
+        public static void PreparePortablePack(Player player)
+        {
+            if (!Instance) return;
+            if (player == Instance.owner) Instance.Persist();
+            PortableContacts.Stamp(player, BackpackPlugin.GetEquippedPack(player));
+        }
+        public static void FlushPortablePack(Transform root) { PortableLanterns.Flush(root); }
+        public static bool IsPortablePackAccessory(Player player, ItemDrop.ItemData item)
+        {
+            if (!Instance || !player || item == null || !BackpackBridge.Root(player)) return false;
+            if (ArmItems.Selected(item)) return BackpackBridge.InBackpack(player, item);
+            return Instance.IsActive(item) && !Instance.handMode && BackpackBridge.InBackpack(player, item);
+        }
+        internal void LoggerInfo(string text) { Logger.LogInfo(text); }
+        private static void DatabaseReady() { LanternItems.EnsureRecipe(); }
+        internal float EffectiveHeight { get { return ModelHeight.Value * SizeMultiplier.Value; } }
+
+        // Status screens build an observed gear snapshot, not a second player rig; only
+        // menu previews outside a running game are dressed here.
+        private static void PreviewVisuals(VisEquipment __instance)
+        {
+            if (!Game.instance && !Application.isBatchMode) MenuLanternRig.Ensure(__instance);
+        }
+
+        // Loaded inventories retire legacy lantern hooks on every item.
+        private static void LoadedInventory(Inventory __instance)
+        { foreach (var item in __instance.GetAllItems()) LegacyHookRetirement.Retire(item); }
+
+        // Covers both the fresh start path and a handle being reused for a different loaded item.
+        private static void WorldItem(ItemDrop __instance)
+        {
+            try { LegacyHookRetirement.Retire(__instance.m_itemData); LanternColliderFit.Ensure(__instance); DroppedLantern.Ensure(__instance); }
+            catch (Exception problem) { Instance.LoggerInfo("Dropped lantern visual setup failed: " + problem); }
+        }
+        private static void DroppedItem(ItemDrop __result) { if (__result) WorldItem(__result); }
+        private static void Discover(Player __instance) { LanternItems.EnsureRecipe(); LanternItems.RefreshDiscovery(__instance); }
+        private static bool Use(Humanoid __instance, Inventory inventory, ItemDrop.ItemData item)
+        {
+            // Native UseItem and EquipItem share SetupEquipSlot + m_equipButton, so a single
+            // button press can arrive as both calls. Equip owns activation: it still equips
+            // a wanted item here. Only the double-press-to-unequip case falls one layer deeper.
+            if (LegacyHookRetirement.Retire(item)) return false;
+            var p = __instance as Player; var plugin = Instance;
+            if (!plugin.Enabled.Value || p != Player.m_localPlayer || !LanternItems.Marked(item)) return true;
+            if (inventory != null && inventory != p.GetInventory()) return true;
+            if (!plugin.CanEquip(p, item))
+            {
+                plugin.owner = p;
+                plugin.Notice("Put the lantern in an unlocked OctoPack slot first.");
+                return false;
+            }
+            if (plugin.IsActive(item)) plugin.Deactivate(true); else plugin.Activate(p, item);
+            return false;
+        }
+        private static bool Equip(Humanoid __instance, ItemDrop.ItemData item, bool triggerEquipEffects, ref bool __result)
+        {
+            if (LegacyHookRetirement.PreventEquip(item, ref __result)) return false;
+            var p = __instance as Player; var plugin = Instance;
+            if (plugin.handTransition) return true;
+            bool hammer = BuildHammer(item);
+            // Record left carry before Valheim's exclusive equip removes the build hammer.
+            if (p == Player.m_localPlayer && plugin.handMode && hammer && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool)
+            {
+                var old = item.m_shared.m_itemType;
+                plugin.handTransition = true;
+                try { item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon; __result = p.EquipItem(item, triggerEquipEffects); }
+                finally { item.m_shared.m_itemType = old; plugin.handTransition = false; }
+                AccessTools.Method(typeof(Humanoid), "SetupEquipment").Invoke(p, null);
+                return false;
+            }
+            if (p == Player.m_localPlayer && plugin.handMode && HandCarryPolicy.Incompatible(item == null ? -1 : (int)item.m_shared.m_itemType, hammer)) plugin.MoveToBackpack();
+            if (!plugin.Enabled.Value || p != Player.m_localPlayer || !LanternItems.Marked(item)) return true;
+            if (!plugin.CanEquip(p, item)) { __result = false; return false; }
+            Instance.Activate(p, item);
+            Instance.LoggerInfo("Lantern equip accepted from backpack slot.");
+            // Legacy held items must arrive through VisEquipment. Native compatibility items
+            // still fold through EquipQueue and HideHandItems → EquipItem.
+            __result = true;
+            return false;
+        }
+        private static void BeforeStow(Humanoid __instance) { if (__instance == Player.m_localPlayer && !Instance.handTransition && Instance.handMode) Instance.MoveToBackpack(); }
+        private static bool Unequip(Humanoid __instance, ItemDrop.ItemData item)
+        {
+            if (Instance.handTransition) return true;
+            if (__instance == Player.m_localPlayer && Instance.IsActive(item))
+            {
+                // Preserve an off-hand carry across Valheight bed sleep: RelaxComfort/MoveAttachToBack
+                // briefly unequips the lantern and its restore hook only takes m_lastLeftItem.
+                // Detach skips any ToBackWeapon while the user explicitly wanted a hand item.
+                bool wasHeld = Instance.handMode;
+                Instance.Deactivate(false);
+                Instance.pendingBackpackReturn = item;
+                return wasHeld;
+            }
+            return true;
+        }
+        private static void IsEquipped(Humanoid __instance, ItemDrop.ItemData item, ref bool __result) { if (__instance == Player.m_localPlayer && Instance.Enabled.Value && !Instance.handTransition && Instance.IsActive(item)) __result = true; }
+        private static void Save(Player __instance) { if (__instance == Instance.owner) Instance.Persist(); }
+        private static void BeforeDeath(Player __instance)
+        { LanternDeath.Prepare(__instance, () => Instance.Deactivate(true)); }
+        private void Activate(Player p, ItemDrop.ItemData item, bool held = false)
+        {
+            if (IsActive(item)) return;
+            Deactivate();
+            if (!held)
+            {
+                // Equip may reorder inventory; remove first, then move inside expanded frame.
+                handTransition = true;
+                try { p.UnequipItem(item, false); }
+                finally { handTransition = false; }
+                AccessTools.Method(typeof(Humanoid), "SetupEquipment").Invoke(p, null);
+            }
+            owner = p; lamp = item; handMode = held;
+            int kind = LanternVariants.Of(item);
+            string state; fuel = LanternFuelRules.Decode(item.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out state) ? state : null, kind);
+            item.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; item.m_equipped = true;
+            bool wisp = kind == 6;
+            if (!fuel.NeedsRelight) { if (wisp) WispRules.KeepLit(fuel); else fuel.Advance(0, true, ConsumeFuel, LanternFuelRules.Duration(kind)); }
+            Persist(); Publish(true, fuel.Burning);
+            Notice(fuel.NeedsRelight ? wisp ? "The wisp is extinguished. Press " + RelightKey.Value + " to relight; no fuel needed." : FuelNotice(kind) : held ? "Off-hand lantern equipped." : "Lantern equipped. " + CarryModeKey.Value + " switches to off-hand.");
+        }
+        private void Deactivate(bool unequipHeld = true)
+        {
+            pendingBackpackReturn = null;
+            Persist();
+            // Item move/equip luggage can deactivate without restoring weapon pose.
+            // Make the native hand item explicit as well as deselecting the marker.
+            if (unequipHeld && handMode && lamp != null && owner && !handTransition) { handTransition = true; try { owner.UnequipItem(lamp, false); } finally { handTransition = false; } }
+            if (lamp != null) { lamp.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "0"; lamp.m_equipped = false; }
+            Publish(false, false); lamp = null; fuel = null; handMode = false;
+        }
+        private static ItemDrop.ItemData RightItem(Humanoid p) { return RightField.GetValue(p) as ItemDrop.ItemData; }
+        private static ItemDrop.ItemData LeftItem(Humanoid p) { return LeftField.GetValue(p) as ItemDrop.ItemData; }
+        private static bool BuildHammer(ItemDrop.ItemData item)
+        { return item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool && (item.m_dropPrefab && item.m_dropPrefab.name == "Hammer" || item.m_shared.m_name == "$item_hammer"); }
+
+        private void MoveToBackpack()
+        { if (!handMode || lamp == null) return; var item = lamp; var p = owner; Deactivate(true); if (p && CanEquip(p, item)) { Activate(p, item, false); Notice("Lantern returned to its mount."); } }
+        private void SwitchCarry()
+        {
+            if (lamp == null) { Notice("Equip a lantern from a backpack slot first."); return; }
+            if (handMode) { MoveToBackpack(); return; }
+            var right = RightItem(owner); var left = LeftItem(owner); bool hammer = BuildHammer(right);
+            if (!HandCarryPolicy.CanHold(right == null ? -1 : (int)right.m_shared.m_itemType, left != null, hammer)) { Notice("Put away shields and two-handed weapons.\nUse fists, a one-handed weapon or the build hammer."); return; }
+            var item = lamp; var p = owner;
+            Deactivate(true);
+            var lampType = item.m_shared.m_itemType; var rightType = right == null ? ItemDrop.ItemData.ItemType.None : right.m_shared.m_itemType;
+            bool equipped = false; handTransition = true;
+            try
+            {
+                // LeftItem is exclusive with native right-hand/two-hand slots. Only this
+                // passthrough type permits simultaneous attack/block with any right item.
+                item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+                // Valheight hammer/swing2H detection uses m_rightItem; the lantern must leave that native slot.
+                if (hammer) right.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                equipped = p.EquipItem(item, false) && LeftItem(p) == item;
+            }
+            catch (Exception problem) { Logger.LogWarning("Native off-hand equip failed; returning to its mount: " + problem); if (LeftItem(p) == item) p.UnequipItem(item, false); equipped = false; }
+            finally { item.m_shared.m_itemType = lampType; if (hammer) right.m_shared.m_itemType = rightType; handTransition = false; }
+            // Let native SetupEquipment construct the actual right implement for reach,
+            // attack, block and stance state. The lantern remains in left-hand state.
+            if (equipped) AccessTools.Method(typeof(Humanoid), "SetupEquipment").Invoke(p, null);
+            Activate(p, item, equipped);
+            if (!equipped) Notice("Hand equip failed; lantern remains on its mount.");
+        }
+
+        private bool ConsumeFuel()
+        {
+            if (!owner || lamp == null) return false;
+            string id = LanternFuelRules.Resource(LanternVariants.Of(lamp));
+            if (id == null) return false;
+            foreach (var item in owner.GetInventory().GetAllItems())
+                if (LanternItems.Is(item, id) && item.m_stack > 0 && BackpackBridge.InBackpack(owner, item))
+                    return owner.GetInventory().RemoveItem(item, 1);
+            return false;
+        }
+        private string FuelNotice(int kind)
+        {
+            return "Lantern is out. Add " + LanternFuelRules.Name(kind) + " to backpack slots and press "
+                + RelightKey.Value + (LanternFuelRules.NeedsNearbyLight(kind) ? " near another light." : " to relight anywhere.");
+        }
+        private void Persist()
+        {
+            if (lamp != null && fuel != null) lamp.m_customData["OctoPack_addon_Lantern.Fuel.v1"] = fuel.Encode();
+        }
+        private void Publish(bool active, bool lit)
+        {
+            var nview = owner ? owner.GetComponent<ZNetView>() : null; var z = nview ? nview.GetZDO() : null;
+            if (nview && nview.IsOwner() && z != null)
+            {
+                int variant = active ? LanternVariants.Of(lamp) : 0;
+                if (z.GetInt("OctoPack_addon_Lantern.Variant.v1", 0) != variant) z.Set("OctoPack_addon_Lantern.Variant.v1", variant);
+                if (z.GetBool(NetEquipped, false) != active) z.Set(NetEquipped, active);
+                if (z.GetBool(NetLit, false) != lit) z.Set(NetLit, lit);
+                int mode = active ? handMode ? 2 : 1 : 0;
+                if (z.GetInt(NetCarryMode, 0) != mode) z.Set(NetCarryMode, mode);
+            }
+        }
+        private void Notice(string text) { if (owner) owner.Message(MessageHud.MessageType.Center, text); }
+
+        private void Update()
+        {
+            if (failed || Application.isBatchMode) return;
+            try
+            {
+                LanternItems.EnsureRecipe(); Player p = Player.m_localPlayer;
+                if (p != owner) { Deactivate(); owner = p; }
+                if (!p) return;
+                bool input = global::Console.IsVisible() || Chat.instance && Chat.instance.HasFocus() || TextInput.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible();
+                bool shadowHotkey = ShadowToggleKey.Value.IsDown() || ShadowToggleKey.Value.MainKey == KeyCode.KeypadMultiply &&
+                    (new KeyboardShortcut(KeyCode.Alpha8, KeyCode.LeftShift).IsDown() || new KeyboardShortcut(KeyCode.Alpha8, KeyCode.RightShift).IsDown());
+                LanternAbilities.Input(input);
+                if (shadowHotkey && !input)
+                {
+                    ExcludeWearerShadows.Value = !ExcludeWearerShadows.Value; Config.Save();
+                    Notice("Lantern wearer shadows " + (ExcludeWearerShadows.Value ? "excluded" : "enabled") + ".");
+                }
+                foreach (var item in p.GetInventory().GetAllItems()) { LanternItems.Decorate(item); if (LanternItems.Marked(item)) item.m_equipped = IsActive(item); }
+                if (!Enabled.Value || p.IsDead()) { var wanted = lamp; Deactivate(); if (wanted != null) wanted.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; return; }
+                if (lamp != null && !CanEquip(p, lamp)) Deactivate();
+                if (pendingBackpackReturn != null)
+                {
+                    var item = pendingBackpackReturn; pendingBackpackReturn = null;
+                    if (lamp == null && CanEquip(p, item)) Activate(p, item, false);
+                }
+                if (lamp == null)
+                    foreach (var moved in p.GetInventory().GetAllItems())
+                        if (LanternItems.Wanted(moved) && LanternItems.Marked(moved) && CanEquip(p, moved)) { Activate(p, moved, false); break; }
+                if (lamp != null && lamp.m_customData.TryGetValue("OctoPack_addon_Lantern.RestoreCarry.v1", out string carry))
+                {
+                    lamp.m_customData.Remove("OctoPack_addon_Lantern.RestoreCarry.v1");
+                }
+                if (CarryModeKey.Value.IsDown() && !input && Enabled.Value) SwitchCarry();
+                if (handMode && LeftItem(p) != lamp) MoveToBackpack();
+                var root = BackpackBridge.Root(p);
+                if (lamp != null && root)
+                {
+                    int kind = LanternVariants.Of(lamp); bool wisp = kind == 6; bool was = fuel.Burning;
+                    bool changed = wisp ? WispRules.KeepLit(fuel) : fuel.Advance(Time.deltaTime, true, ConsumeFuel, LanternFuelRules.Duration(kind));
+                    if (was && !fuel.Burning) Notice(FuelNotice(kind));
+                    if (changed || Time.realtimeSinceStartup >= nextSave) { Persist(); nextSave = Time.realtimeSinceStartup + 1f; }
+                    if ((ExtinguishKey.Value.IsDown() || ExtinguishKey.Value.Equals(new KeyboardShortcut(KeyCode.L, KeyCode.LeftShift)) &&
+                        new KeyboardShortcut(KeyCode.L, KeyCode.RightShift).IsDown()) && !input)
+                    {
+                        fuel.Extinguish(); Persist(); Notice("Lantern extinguished.");
+                    }
+                    else if (RelightKey.Value.IsDown() && !input)
+                    {
+                        if (fuel.Burning) Notice("The lantern is already lit.");
+                        else if (wisp) { WispRules.Relight(fuel); Persist(); Notice("The wisp shines again."); }
+                        else if (LanternFuelRules.NeedsNearbyLight(kind) && !LanternLight.NearLight(p.transform.position, 10f)) Notice("Move within 10m of another active light to relight.");
+                        else if (fuel.Relight(true, ConsumeFuel, LanternFuelRules.Duration(kind))) { Persist(); Notice("Lantern relit."); }
+                        else Notice("No " + LanternFuelRules.Name(kind) + " in backpack slots.");
+                    }
+                }
+                Publish(lamp != null && root, fuel != null && fuel.Burning && root);
+                if (Time.realtimeSinceStartup >= nextScan)
+                {
+                    nextScan = Time.realtimeSinceStartup + .5f;
+                    foreach (Player player in FindObjectsByType<Player>(FindObjectsSortMode.None))
+                        if (!player.GetComponent<LanternRig>()) player.gameObject.AddComponent<LanternRig>();
+                }
+            }
+            catch (Exception e)
+            {
+                failed = true; Publish(false, false); Logger.LogError("Lantern stopped after error; inventory items retained: " + e);
+                foreach (var rig in FindObjectsByType<LanternRig>(FindObjectsSortMode.None)) Destroy(rig);
+            }
+        }
+
+        internal bool HeldFor(Player p)
+        {
+            if (p == owner) return handMode;
+            var n = p ? p.GetComponent<ZNetView>() : null;
+            var z = n ? n.GetZDO() : null;
+            return z != null && z.GetInt(NetCarryMode, 0) == 2;
+        }
+
+        internal bool VisualState(Player p, out bool lit, bool forAura = false)
+        {
+            lit = false;
+            if (!Enabled.Value || !p || p.IsDead()) return false;
+            if (p == owner) { lit = fuel != null && fuel.Burning; return lamp != null; }
+            if (!forAura && !OtherPlayers.Value) return false;
+            var n = p.GetComponent<ZNetView>(); var z = n ? n.GetZDO() : null;
+            if (z == null) return false;
+            lit = z.GetBool(NetLit, false);
+            return z.GetBool(NetEquipped, false);
+        }
+        private void LateUpdate()
+        { if (!failed) try { LanternAura.Tick(); LanternAbilities.Tick(); } catch (Exception e) { LanternAura.Clear(); Logger.LogError("Lantern aura update failed: " + e); } }
+
+        private void OnDestroy()
+        {
+            PortableLanterns.Dispose(); LanternAbilities.Dispose(); LanternAura.Dispose();
+            if (integratedArm) { integratedArm.Shutdown(); Destroy(integratedArm); }
+            foreach (var preview in FindObjectsByType<MenuLanternRig>(FindObjectsSortMode.None)) Destroy(preview);
+            foreach (var fit in FindObjectsByType<LanternColliderFit>(FindObjectsSortMode.None)) fit.Restore();
+            Deactivate();
+            harmony?.UnpatchAll(harmony.Id); LanternItems.Dispose(); LanternItems.DisposeIcon(); HousingCookie.Dispose();
+            foreach (var dropped in FindObjectsByType<DroppedLantern>(FindObjectsSortMode.None)) Destroy(dropped);
+            foreach (var rig in FindObjectsByType<LanternRig>(FindObjectsSortMode.None)) Destroy(rig);
+            Instance = null;
+        }
     }
-    return primary;
-  }
-
-  private static Texture2D Image(BinaryReader read,bool linear,bool normal,List<UnityEngine.Object> owned)
-  {
-    var length = read.ReadInt32(); if(length == 0) return null; if(length < 0 || length > 8388608) throw new InvalidDataException("Wisp texture length");
-    var compressed = read.ReadBytes(length);
-    if(compressed.Length != length) throw new EndOfStreamException();
-    var texture = new Texture2D(2,2,TextureFormat.RGBA32,true,linear) { name = "OctoPack_WispMap", filterMode = FilterMode.Trilinear, wrapMode = TextureWrapMode.Repeat };
-    owned.Add(texture); if(!ImageConversion.LoadImage(texture,compressed,false)) throw new InvalidDataException("Wisp texture PNG");
-    if(normal)
-    {
-      if(!SystemInfo.graphicsDeviceType.ToString().StartsWith("OpenGLES",StringComparison.Ordinal))
-      {
-        var pixels = texture.GetPixels32(); for(var i = 0;i < pixels.Length;i++) { var alpha = pixels[i].r; pixels[i] = new Color32(255,pixels[i].g,255,alpha); }
-        texture.SetPixels32(pixels);
-      }
-    }
-    texture.Apply(true,true); return texture;
-  }
-}
-
-internal sealed class WispMistField : System.IDisposable
-{
-  private readonly GameObject field;
-  internal WispMistField(ParticleSystemForceField native = null) { field = new GameObject("OctoPack_WispMist25m"); field.SetActive(false);
-    var source = field.AddComponent<ParticleSystemForceField>();
-    source.gravity = -20f;
-    if(native) foreach(var name in new[]{"gravity","gravityFocus","drag","speed","directionX","directionY","directionZ","rotationSpeed","rotationAttraction","rotationRandomness","multiplyDragByParticleSize","multiplyDragByParticleVelocity"})
-    {
-      var property = typeof(ParticleSystemForceField).GetProperty(name); if(property != null && property.CanRead && property.CanWrite) property.SetValue(source,property.GetValue(native,null),null);
-    }
-    source.shape = ParticleSystemForceFieldShape.Sphere;
-    source.startRange = 0f;
-    source.endRange = 25f;
-    field.AddComponent<Demister>();
-  }
-  internal void Tick(Vector3 position, bool lit) { field.transform.position = position; if(field.activeSelf != lit) field.SetActive(lit); }
-  public void Dispose() { if(field) { field.SetActive(false); UnityEngine.Object.Destroy(field); } }
-}
-
-internal static class WispRecipe
-{
-  internal const string Station = "piece_artisanstation";
-  internal static readonly string[] Materials = { "YggdrasilWood","BlackMetal","Wisp" };
-  internal static readonly int[] Amounts = { 10,5,3 };
-  internal static bool Enabled(int kind,bool magicKnown) => kind == 6 || magicKnown;
-}
-
-internal static class WispRules
-{
-  internal const int Variant = 6;
-  internal const float MistRadius = 25f;
-  internal const float LightRange = 20f;
-  internal const float RestLightRange = 1.2f;
-  internal const float RestIntensity = 0.025f;
-  internal const float DefaultBrightness = 0.37f;
-  internal const float ReferenceHeight = 0.3302f;
-  internal static readonly Func<bool> Supply = () => true;
-  internal static float Brightness(float intensity,float multiplier,double time,bool reduced) => Math.Max(0f,intensity) * Math.Max(0f,multiplier) * Pulse(time,reduced);
-  internal static bool IsAura(int kind) => kind >= 1 && kind <= 5;
-  internal static float Pulse(double time,bool reduceFlashing) => 1.0f + (reduceFlashing ? 0.02f : 0.10f) * (float)Math.Sin(time * Math.PI * 2.0 / 3.5);
-  internal static void Flight(double time,float height,out float x,out float y,out float z)
-  { var scale = height / ReferenceHeight; var curve = 0.095f * (float)Math.Cos(time * 0.61); x = curve * (float)Math.Cos(time * 0.9) * scale; y = (-0.20f + 0.023f * (float)Math.Sin(time * 1.7)) * scale; z = curve * (float)Math.Sin(time * 0.9) * scale; }
-  internal static bool KeepLit(FuelState fuel) => fuel.Advance(0d,true,Supply);
-  internal static bool Relight(FuelState fuel) => fuel.Relight(true,Supply);
-  internal static float RestHeight(double time,float height) => (-0.20f + 0.008f * (float)Math.Sin(time * 1.3)) * height / ReferenceHeight;
-}
-
-internal sealed class WispVisual : System.IDisposable
-{
-  private readonly GameObject body;
-  private readonly Mesh mesh;
-  private readonly Material glow;
-  private readonly Component restLight;
-  private readonly WispSound sound;
-  private readonly float height;
-
-  // The wisp's glowing body flies through the cage; its tiny rest light shows only while it rests.
-  internal WispVisual(Transform parent,int layer,float height,Material material)
-  {
-    this.height = height;
-    body = new GameObject("OctoPack_WispBody") { layer = layer };
-    body.transform.SetParent(parent,false);
-    body.transform.localScale = Vector3.one * (0.022f * height / WispRules.ReferenceHeight);
-    mesh = new Mesh { name = "OctoPack_WispBody" };
-    mesh.vertices = new[] { Vector3.up,Vector3.down,Vector3.right,-Vector3.right,Vector3.forward,-Vector3.forward };
-    mesh.triangles = new[] { 0,4,2, 0,2,5, 0,5,3, 0,3,4, 1,2,4, 1,5,2, 1,3,5, 1,4,3 };
-    mesh.RecalculateNormals(); mesh.RecalculateBounds();
-    glow = new Material(material) { name = "OctoPack_WispGlow" };
-    glow.EnableKeyword("_EMISSION");
-    body.AddComponent<MeshFilter>().sharedMesh = mesh;
-    var render = body.AddComponent<MeshRenderer>(); render.sharedMaterial = glow; render.shadowCastingMode = ShadowCastingMode.Off;
-    var rest = new GameObject("OctoPack_WispRestLight") { layer = layer };
-    rest.transform.SetParent(body.transform,false);
-    restLight = rest.AddComponent(LanternLight.EngineType("Light"));
-    LanternLight.Set(restLight,"type","Point"); LanternLight.Set(restLight,"shadows","None");
-    LanternLight.Set(restLight,"color",LanternVariants.Colors[WispRules.Variant]);
-    LanternLight.Set(restLight,"range",WispRules.RestLightRange); LanternLight.Set(restLight,"intensity",WispRules.RestIntensity);
-    LanternLight.Set(restLight,"enabled",false);
-    sound = new WispSound(parent);
-  }
-
-  internal void Tick(bool lit,bool visible)
-  {
-    if(body.activeSelf != visible) body.SetActive(visible);
-    body.transform.localPosition = lit ? Position(height) : new Vector3(0f,WispRules.RestHeight(Time.time,height),0f);
-    glow.SetColor("_EmissionColor",LanternVariants.Colors[WispRules.Variant] * (lit ? 2f : 0.35f));
-    LanternLight.Set(restLight,"enabled",visible && !lit);
-    sound.Tick(body.transform.localPosition,lit && visible);
-  }
-
-  public void Dispose()
-  {
-    sound.Dispose();
-    if(body) UnityEngine.Object.Destroy(body);
-    if(mesh) UnityEngine.Object.Destroy(mesh);
-    if(glow) UnityEngine.Object.Destroy(glow);
-  }
-
-  internal static Vector3 Position(float height) { WispRules.Flight(Time.time,height,out var x,out var y,out var z); return new Vector3(x,y,z); }
-
-  internal static GameObject Source()
-  {
-    if(!ZNetScene.instance) return null;
-    foreach(var prefab in ZNetScene.instance.m_prefabs) if(prefab && prefab.GetComponentInChildren<Demister>(true)) return prefab;
-    return null;
-  }
-
-  internal static StatusEffect NativeEffect()
-  {
-    var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Demister") : null;
-    var item = prefab ? prefab.GetComponent<ItemDrop>() : null;
-    return item ? item.m_itemData.m_shared.m_equipStatusEffect : null;
-  }
-
-  internal static ParticleSystemForceField MistTemplate() { var source = Source(); return source ? source.GetComponentInChildren<ParticleSystemForceField>(true) : null; }
-}
-
-internal sealed class WispSoundGate
-{
-  private bool started;
-  internal bool Start(bool lit,bool ready)
-  { if(!lit) { started = false; return false; } if(!ready || started) return false; started = true; return true; }
-}
-
-internal sealed class WispSound : System.IDisposable
-{
-  private readonly Transform parent;
-  private AudioSource audio;
-  private float volume;
-  private float retry;
-  private bool reported;
-  private bool errorReported;
-  private readonly WispSoundGate gate = new WispSoundGate();
-  internal WispSound(Transform parent) { this.parent = parent; }
-
-  private static float Number(ZSFX effect,string field,float fallback) { var value = AccessTools.Field(typeof(ZSFX),field)?.GetValue(effect); return value is float number ? number : fallback; }
-
-  private static Preset In(GameObject root)
-  {
-    if(!root) return null;
-    foreach(var effect in root.GetComponentsInChildren<ZSFX>(true))
-    {
-      if(AccessTools.Field(typeof(ZSFX),"m_audioClips")?.GetValue(effect) is not AudioClip[] list) continue;
-      foreach(var clip in list) if(clip)
-      {
-        var preset = From(effect.GetComponent<AudioSource>(),clip);
-        // Use the centre of ZSFX's random gain and pitch ranges, clamped to AudioSource's
-        // 0-1 gain and a 0.5-2 pitch.
-        preset.Volume = Mathf.Clamp01((Number(effect,"m_minVol",1f) + Number(effect,"m_maxVol",1f)) * 0.5f);
-        preset.Pitch = Mathf.Clamp((Number(effect,"m_minPitch",1f) + Number(effect,"m_maxPitch",1f)) * 0.5f,0.5f,2f);
-        return preset;
-      }
-    }
-    foreach(var audio in root.GetComponentsInChildren<AudioSource>(true)) if(audio.clip) return From(audio,audio.clip);
-    return null;
-  }
-  private static Preset From(AudioSource source,AudioClip clip) => new Preset { Clip = clip, Loop = source && source.loop, Volume = source ? source.volume : 1f, Pitch = source ? source.pitch : 1f, Min = source ? source.minDistance : 1f, Max = source ? Mathf.Clamp(source.maxDistance,1f,WispRules.MistRadius) : 15f, Rolloff = source ? source.rolloffMode : AudioRolloffMode.Logarithmic };
-  private static Preset Resolve()
-  {
-    var preset = In(WispVisual.Source()); if(preset != null) return preset;
-    var native = WispVisual.NativeEffect();
-    if(!native) return null;
-    if(AccessTools.Field(typeof(StatusEffect),"m_startEffects")?.GetValue(native) is not EffectList start || start.m_effectPrefabs == null) return null;
-    foreach(var data in start.m_effectPrefabs) if(data != null && data.m_enabled)
-    { var found = In(data.m_prefab); if(found != null) return found; }
-    return null;
-  }
-  internal void Tick(Vector3 position,bool lit)
-  {
-    try { Update(position,lit); }
-    catch(Exception exception)
-    { Dispose(); retry = Time.realtimeSinceStartup + 5f; if(!errorReported) { errorReported = true; LanternPlugin.Instance.LoggerInfo("Wisp sound failed; visuals and mist clearing retained, retrying: " + exception.Message); } }
-  }
-
-  private void Update(Vector3 position,bool lit)
-  {
-    if(!lit) { gate.Start(false,false); if(audio && audio.isPlaying) audio.Stop(); return; }
-    if(!audio && Time.realtimeSinceStartup >= retry)
-    {
-      retry = Time.realtimeSinceStartup + 5f;
-      var preset = Resolve();
-      if(preset != null)
-      {
-        var clone = new GameObject("OctoPack_NativeWisplightSound");
-        clone.transform.SetParent(parent,false);
-        audio = clone.AddComponent<AudioSource>();
-        audio.playOnAwake = false; audio.loop = preset.Loop; audio.clip = preset.Clip; audio.pitch = preset.Pitch;
-        audio.spatialBlend = 1f; audio.dopplerLevel = 0f; audio.minDistance = preset.Min; audio.maxDistance = Mathf.Max(preset.Min,preset.Max); audio.rolloffMode = preset.Rolloff; volume = preset.Volume;
-        LanternPlugin.Instance.LoggerInfo("Wisp lantern sound resolved from native wisplight: " + preset.Clip.name + "; loop=" + preset.Loop);
-      }
-      else if(!reported) { reported = true; LanternPlugin.Instance.LoggerInfo("Native wisplight sound not loaded yet; will retry while lit."); }
-    }
-
-    if(!audio) return;
-    audio.transform.localPosition = position;
-    audio.volume = volume * Mathf.Sqrt(Mathf.Clamp01(AudioMan.GetSFXVolume()));
-    if(gate.Start(true,true)) audio.Play();
-  }
-  public void Dispose() { gate.Start(false,false); if(audio) { audio.Stop(); UnityEngine.Object.Destroy(audio.gameObject); } audio = null; }
-  private sealed class Preset { internal AudioClip Clip; internal bool Loop; internal AudioRolloffMode Rolloff; internal float Volume = 1f; internal float Pitch = 1f; internal float Min = 1f; internal float Max = 15f; }
 }
