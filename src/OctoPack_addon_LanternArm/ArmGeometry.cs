@@ -137,9 +137,9 @@ namespace OctoPack_addon_LanternArm
 				var height = heights[i];
 				// The root and the area under the cap are left clean so the metal lands on sound wood; between
 				// them the wood is roughened.
-				var damaged = height < 0.63f || height > capHeight - 0.065f;
-				var crush = damaged ? 0.018f : 0.160f;
-				var heave = damaged ? 0f : Surface.Noise((int)(height * 1700) + 83) - 0.5f;
+				var clean = height < 0.63f || height > capHeight - 0.065f;
+				var crush = clean ? 0.018f : 0.160f;
+				var heave = clean ? 0f : Surface.Noise((int)(height * 1700) + 83) - 0.5f;
 				rings[i] = Surface.Ring(Post(side, height), 0.022f + 0.0011f * (float)Math.Sin(height * 14.0) + heave * 0.0015f, 0.019f + 0.001f * (float)Math.Cos(height * 11.0) - heave * 0.001f, crush);
 			}
 			surface.Loft(rings);
