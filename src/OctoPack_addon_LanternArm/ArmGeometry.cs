@@ -164,17 +164,17 @@ namespace OctoPack_addon_LanternArm
 					var v = k / (float)girth;
 					var y = 0.268f + 0.347f * u;
 					var radius = 0.059f * (0.91f + 0.09f * (float)Math.Sin(u * 3.14f));
-					var theta = 0.02f + (v * 2.0f - 1.0f) * radius;
-					var offset = skin(y, theta) - 0.0020f;
+					var z = 0.02f + (v * 2.0f - 1.0f) * radius;
+					var offset = skin(y, z) - 0.0020f;
 					// Near the post's own line the sleeve is pulled in toward the wood.
 					var root = Post(side, y);
-					var seamDistance = Math.Abs(theta - root.Z);
+					var seamDistance = Math.Abs(z - root.Z);
 					var weight = Math.Max(0.0f, Math.Min(1.0f, (seamDistance - 0.019f) / 0.023f));
 					var seamed = 1f - weight * weight * (3.0f - 2.0f * weight);
 					var lieVertical = Math.Max(0.0f, Math.Min(1.0f, (y - 0.268f) / 0.021f));
 					var lie = root.X - 0.0258f;
-					var throat = offset - Math.Max(0.0f, offset - lie) * seamed * lieVertical;
-					outer[i, k] = new Point(throat, y, theta);
+					var x = offset - Math.Max(0.0f, offset - lie) * seamed * lieVertical;
+					outer[i, k] = new Point(x, y, z);
 				}
 			}
 			for (var i = 1; i <= across; i++)
