@@ -48,9 +48,9 @@ sealed class Plugin : MonoBehaviour
         harmony = new Harmony("OctoPack_addon_LanternArm");
         try
         {
-            var ready = AccessTools.Method(RigType, "Initialize", new[] { typeof(VisEquipment), BackpackBridge.CoreType });
-            if (ready == null || ready.ReturnType != typeof(void)) throw new MissingMethodException("OctoPack rig initialization contract changed.");
-            harmony.Patch(ready, postfix: new HarmonyMethod(typeof(Plugin), nameof(PackReady)));
+            var initialize = AccessTools.Method(RigType, "Initialize", new[] { typeof(VisEquipment), BackpackBridge.CoreType });
+            if (initialize == null || initialize.ReturnType != typeof(void)) throw new MissingMethodException("OctoPack rig initialization contract changed.");
+            harmony.Patch(initialize, postfix: new HarmonyMethod(typeof(Plugin), nameof(PackReady)));
             ItemHook(typeof(Humanoid), "UseItem", "Use");
             ItemHook(typeof(Humanoid), "EquipItem", "Equip");
             ItemHook(typeof(Humanoid), "UnequipItem", "Unequip");
