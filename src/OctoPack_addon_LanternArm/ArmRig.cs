@@ -41,7 +41,7 @@ namespace OctoPack_addon_LanternArm
 
         internal void SetPortable(bool equipped, PortableContacts.GroundSettings saved = null)
         {
-            if ((object)ground != (object)saved && !(ground != null && saved != null &&
+            if (ground != saved && !(ground != null && saved != null &&
                 ground.ArmHeight == saved.ArmHeight && ground.ArmReach == saved.ArmReach &&
                 ground.ArmSide == saved.ArmSide && ground.ArmLift == saved.ArmLift &&
                 ground.ArmOffset == saved.ArmOffset))
