@@ -252,9 +252,8 @@ namespace OctoPack_addon_LanternArm
             Vector3 velocity = (now - previousPosition) / delta;
             Vector3 rawAcceleration = model.InverseTransformDirection(Vector3.ClampMagnitude((velocity - previousVelocity) / delta, 18f));
             smoothedAcceleration = Vector3.Lerp(smoothedAcceleration, rawAcceleration, 1f - Mathf.Exp(-delta / .08f));
-            Vector3 localAcceleration = smoothedAcceleration;
             float turn = Vector3.SignedAngle(previousForward, forward, model.up) / delta;
-            motion.Step(-localAcceleration.z * plugin.MotionAmount.Value, -turn * .025f, localAcceleration.x * plugin.MotionAmount.Value, delta, plugin.Spring.Value, plugin.Damping.Value, plugin.MaxSwing.Value);
+            motion.Step(-smoothedAcceleration.z * plugin.MotionAmount.Value, -turn * .025f, smoothedAcceleration.x * plugin.MotionAmount.Value, delta, plugin.Spring.Value, plugin.Damping.Value, plugin.MaxSwing.Value);
             moving.localRotation = Quaternion.Euler((float)motion.X, (float)motion.Y, (float)motion.Z);
             previousPosition = now; previousVelocity = velocity; previousForward = forward;
         }
