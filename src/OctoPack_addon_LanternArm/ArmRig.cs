@@ -318,8 +318,8 @@ namespace OctoPack_addon_LanternArm
             double bend = x * .7 + .18 * Math.Sin(y * .25) + .07 * Math.Sin(y * .65);
             float value = 1f + .08f * (float)Math.Sin(bend) + .045f * (float)Math.Sin(bend * 5.0) + Height(false, x, y) * .8f;
             float dx = Distance(x, 11f) * 1.15f, dy = Distance(y, 20f) * .45f;
-            float empty = (float)Math.Sqrt(dx * dx + dy * dy);
-            if (empty < 5f) value -= .16f * (1f - empty / 5f) * (1f + .4f * (float)Math.Cos(empty * 3f));
+            float knot = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (knot < 5f) value -= .16f * (1f - knot / 5f) * (1f + .4f * (float)Math.Cos(knot * 3f));
             return new Point(.52f * value, .37f * value, .205f * value);
         }
     }
