@@ -29,9 +29,9 @@ internal sealed class Surface
 
     internal void Triangle(Point a, Point b, Point c)
     {
-        int base_ = Vertices.Count;
+        int first = Vertices.Count;
         Vertices.Add(a); Vertices.Add(b); Vertices.Add(c);
-        Triangles.Add(base_); Triangles.Add(base_ + 1); Triangles.Add(base_ + 2);
+        Triangles.Add(first); Triangles.Add(first + 1); Triangles.Add(first + 2);
     }
 
     internal Point[] Normals()
