@@ -139,7 +139,7 @@ internal static class ArmItems
     {
         if (icon)
             return icon;
-        using (Stream input = System.Reflection.Assembly.GetExecutingAssembly()
+        using (Stream input = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("OctoPack_addon_LanternArm.Icon"))
         {
             var data = new byte[65536];
