@@ -86,7 +86,7 @@ namespace OctoPack_addon_Lantern
         internal void Refresh(ItemDrop.ItemData pack, Inventory contents, Action commit)
         {
             var previous = lamp;
-            var callback = commit != null;
+            var owner = commit != null;
             this.pack = pack;
             this.contents = contents;
             this.commit = commit;
@@ -116,7 +116,7 @@ namespace OctoPack_addon_Lantern
                 if (!readable || (ground.Lamp && (lamp == null || ground.Variant != LanternVariants.Of(lamp))))
                 {
                     ground = PortableContacts.Capture(contents);
-                    if (callback)
+                    if (owner)
                     {
                         PortableContacts.Apply(pack, ground);
                         commit();
@@ -144,7 +144,7 @@ namespace OctoPack_addon_Lantern
             }
 
             var variant = lamp == null ? -1 : LanternVariants.Of(lamp);
-            if (!ReferenceEquals(previous, lamp) || clock == null || wasOwner != callback || variant != kind)
+            if (!ReferenceEquals(previous, lamp) || clock == null || wasOwner != owner || variant != kind)
             {
                 kind = variant;
                 clock = lamp == null
@@ -152,7 +152,7 @@ namespace OctoPack_addon_Lantern
                     : new PortableFuelClock(
                         lamp.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out var data) ? data : null,
                         kind);
-                wasOwner = callback;
+                wasOwner = owner;
                 nextFuel = Time.realtimeSinceStartup;
                 nextCommit = Time.realtimeSinceStartup + 10f;
             }
