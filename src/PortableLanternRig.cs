@@ -195,9 +195,8 @@ namespace OctoPack_addon_Lantern
 
             AdvanceFuel();
             lamp.m_customData["OctoPack_addon_Lantern.Fuel.v1"] = clock.Fuel.Encode();
-            var callback = commit;
             nextCommit = Time.realtimeSinceStartup + 10f;
-            callback();
+            commit();
         }
         private bool AdvanceFuel()
         {
