@@ -150,7 +150,7 @@ namespace OctoPack_addon_Lantern
                 clock = lamp == null
                     ? null
                     : new PortableFuelClock(
-                        lamp.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out var data) ? data : null,
+                        lamp.m_customData.TryGetValue(LanternItems.Fuel, out var data) ? data : null,
                         kind);
                 wasOwner = owner;
                 nextFuel = Time.realtimeSinceStartup;
@@ -194,7 +194,7 @@ namespace OctoPack_addon_Lantern
             }
 
             AdvanceFuel();
-            lamp.m_customData["OctoPack_addon_Lantern.Fuel.v1"] = clock.Fuel.Encode();
+            lamp.m_customData[LanternItems.Fuel] = clock.Fuel.Encode();
             nextCommit = Time.realtimeSinceStartup + 10f;
             commit();
         }
@@ -203,7 +203,7 @@ namespace OctoPack_addon_Lantern
             var extinguished = clock.Advance(Time.realtimeSinceStartup, commit != null, consume);
             if (commit != null)
             {
-                lamp.m_customData["OctoPack_addon_Lantern.Fuel.v1"] = clock.Fuel.Encode();
+                lamp.m_customData[LanternItems.Fuel] = clock.Fuel.Encode();
             }
 
             return extinguished;
