@@ -170,7 +170,7 @@ namespace OctoPack_addon_Lantern
             if (state.Lamp)
             {
                 var ex = BoundsFor(state.Variant);
-                float scale = state.LampHeight / (state.Variant == 6 ? 0.329f : 0.274216f);
+                float scale = state.LampHeight / (state.Variant == WispRules.Variant ? 0.329f : 0.274216f);
                 var size = (ex.Max - ex.Min) * scale + new Vector3(0.003f, 0.003f, 0.003f);
                 shapes.Add(PortableContactShape.Box(
                     state.LampPosition + (ex.Min + ex.Max) * (0.5f * scale), Vector3.zero, size));
@@ -261,12 +261,12 @@ namespace OctoPack_addon_Lantern
         {
             Extent value;
             if (bounds.TryGetValue(variant, out value)) return value;
-            string resource = variant == 6 ? "OctoPack_addon_Lantern.WispCage"
+            string resource = variant == WispRules.Variant ? "OctoPack_addon_Lantern.WispCage"
                 : "OctoPack_addon_Lantern.Model" + (variant == 0 ? "" : variant.ToString(CultureInfo.InvariantCulture));
             using (Stream stream = typeof(PortableContacts).Assembly.GetManifestResourceStream(resource))
             using (var reader = new BinaryReader(stream ?? throw new FileNotFoundException("Portable lantern mesh missing", resource)))
             {
-                if (variant == 6) ReadWisp(reader, out value);
+                if (variant == WispRules.Variant) ReadWisp(reader, out value);
                 else ReadLantern(reader, variant, out value);
                 if (stream.Position != stream.Length) throw new InvalidDataException("Trailing portable lantern mesh bytes.");
             }

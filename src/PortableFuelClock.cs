@@ -25,7 +25,7 @@ namespace OctoPack_addon_Lantern
             if (!owner || double.IsNaN(now) || double.IsInfinity(now)) { running = false; return false; }
             double gap = running && now >= last ? now - last : 0;
             running = true; last = now;
-            if (kind != 6)
+            if (kind != WispRules.Variant)
                 return Fuel.Advance(gap, true, consume, LanternFuelRules.Duration(kind));
             return WispRules.KeepLit(Fuel);
         }
