@@ -49,11 +49,11 @@ namespace OctoPack_addon_Lantern
 
         internal static GroundSettings Capture(Player player, Inventory contents)
         {
-            var lamp = LanternPlugin.Instance;
+            var lanternPlugin = LanternPlugin.Instance;
             var armPlugin = OctoPack_addon_LanternArm.Plugin.Instance;
             GroundSettings state = new GroundSettings
             {
-                LampHeight = lamp ? lamp.EffectiveHeight : 0.3f,
+                LampHeight = lanternPlugin ? lanternPlugin.EffectiveHeight : 0.3f,
                 ArmHeight = armPlugin ? armPlugin.Height.Value : 1f,
                 ArmReach = armPlugin ? armPlugin.Reach.Value : 0.36f,
                 ArmSide = armPlugin ? armPlugin.Side.Value : -0.215f,
@@ -61,7 +61,7 @@ namespace OctoPack_addon_Lantern
                 ArmOffset = armPlugin ? armPlugin.Offset.Value : Vector3.zero
             };
 
-            if (lamp && lamp.Enabled.Value && contents != null)
+            if (lanternPlugin && lanternPlugin.Enabled.Value && contents != null)
             {
                 foreach (ItemDrop.ItemData item in contents.GetAllItems())
                 {
@@ -70,7 +70,7 @@ namespace OctoPack_addon_Lantern
                         OctoPack_addon_LanternArm.ArmItems.Selected(item))
                         state.Arm = true;
                     if (state.Lamp || !LanternItems.Wanted(item)) continue;
-                    if (player && lamp.HeldFor(player)) continue;
+                    if (player && lanternPlugin.HeldFor(player)) continue;
                     state.Lamp = true;
                     state.Variant = LanternVariants.Of(item);
                 }
@@ -95,7 +95,7 @@ namespace OctoPack_addon_Lantern
                         .Invoke(null, new object[] { meshes, -0.152512f, 0.095976f });
                 }
                 state.LampPosition = new Vector3(-0.152512f, 0.095976f, rearwall - 0.002f) +
-                    (lamp ? lamp.Offset.Value : Vector3.zero);
+                    (lanternPlugin ? lanternPlugin.Offset.Value : Vector3.zero);
             }
             return state;
         }
