@@ -85,11 +85,11 @@ namespace OctoPack_addon_Lantern
             else
             {
                 float rearwall = 0f;
-                object api = BackpackBridge.Asset;
-                if (state.Lamp && api != null)
+                object asset = BackpackBridge.Asset;
+                if (state.Lamp && asset != null)
                 {
-                    var meshes = AccessTools.Field(api.GetType(), "Meshes")
-                        .GetValue(api) as System.Collections.Generic.List<Mesh>;
+                    var meshes = AccessTools.Field(asset.GetType(), "Meshes")
+                        .GetValue(asset) as System.Collections.Generic.List<Mesh>;
                     rearwall = (float)AccessTools.Method(BackpackBridge.Assembly.GetType(
                         "OctoPack.KeepsakeRig"), "RearSurface", null, null)
                         .Invoke(null, new object[] { meshes, -0.152512f, 0.095976f });
