@@ -169,11 +169,11 @@ namespace OctoPack_addon_Lantern
             if (state.Arm) ArmContacts(state, shapes);
             if (state.Lamp)
             {
-                var ex = BoundsFor(state.Variant);
+                var extent = BoundsFor(state.Variant);
                 float scale = state.LampHeight / (state.Variant == WispRules.Variant ? 0.329f : 0.274216f);
-                var size = (ex.Max - ex.Min) * scale + new Vector3(0.003f, 0.003f, 0.003f);
+                var size = (extent.Max - extent.Min) * scale + new Vector3(0.003f, 0.003f, 0.003f);
                 shapes.Add(PortableContactShape.Box(
-                    state.LampPosition + (ex.Min + ex.Max) * (0.5f * scale), Vector3.zero, size));
+                    state.LampPosition + (extent.Min + extent.Max) * (0.5f * scale), Vector3.zero, size));
             }
             return shapes;
         }
@@ -226,8 +226,8 @@ namespace OctoPack_addon_Lantern
                     float distance = float.PositiveInfinity;
                     for (int i = 0; i < start.Count; i++)
                     {
-                        var distance0 = SegmentDistance(p, start[i], end[i]);
-                        if (distance0 < distance) { distance = distance0; best = i; }
+                        var candidate = SegmentDistance(p, start[i], end[i]);
+                        if (candidate < distance) { distance = candidate; best = i; }
                     }
                     radius[best] = Math.Max(radius[best], distance + 0.0015f);
                 }
