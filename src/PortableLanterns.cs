@@ -11,8 +11,8 @@ namespace OctoPack_addon_Lantern
     /// Registers portable backpack visuals with the core mod and tracks the active portable lantern rigs.
     internal static class PortableLanterns
     {
-        internal static readonly System.Collections.Generic.HashSet<PortableLanternRig> Active =
-            new System.Collections.Generic.HashSet<PortableLanternRig>();
+        internal static readonly HashSet<PortableLanternRig> Active =
+            new HashSet<PortableLanternRig>();
         private static MethodInfo unregister;
         private static object token;
 
@@ -87,7 +87,7 @@ namespace OctoPack_addon_Lantern
             if (token != null) try { unregister?.Invoke(null, new[] { token }); }
                 catch (Exception ex) { LanternPlugin.Instance?.LoggerInfo("Portable lantern bridge shutdown: " + ex.Message); }
             token = null; unregister = null;
-            foreach (var rig in new System.Collections.Generic.List<PortableLanternRig>(Active))
+            foreach (var rig in new List<PortableLanternRig>(Active))
                 if (rig) { rig.Flush(); rig.Shutdown(); UnityEngine.Object.Destroy(rig); }
             Active.Clear();
         }
