@@ -253,9 +253,9 @@ internal static class LanternFuelRules
     internal const double SecondsPerEitr = 25d * 60d;
     internal const string AuraStation = "blackforge";
     internal const int AuraStationLevel = 1;
-    internal static string Resource(int kind) { return kind == 6 ? null : WispRules.IsAura(kind) ? "Eitr" : "Resin"; }
+    internal static string Resource(int kind) { return kind == WispRules.Variant ? null : WispRules.IsAura(kind) ? "Eitr" : "Resin"; }
     internal static string Name(int kind) { return WispRules.IsAura(kind) ? "refined Eitr" : "resin"; }
-    internal static double Duration(int kind) { return WispRules.IsAura(kind) ? SecondsPerEitr : 600d; }
+    internal static double Duration(int kind) { return WispRules.IsAura(kind) ? SecondsPerEitr : FuelState.SecondsPerResin; }
     internal static bool NeedsNearbyLight(int kind) { return kind == 0; }
     internal static FuelState Decode(string text, int kind) { return FuelState.Decode(text, Duration(kind)); }
     internal static string Instructions(int kind)
