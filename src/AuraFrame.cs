@@ -52,7 +52,7 @@ internal static class AuraMath {
 }
 internal static class AuraEffects {
  internal static bool Supports(int kind){return kind>=1&&kind<=5;}
- internal static float Duration(int kind){switch(kind){case 1:return 14.5f;case 2:return 5.6f;case 3:return 7.0f;case 4:return 5.8f;case 5:return 7.2f;default:throw new ArgumentOutOfRangeException("kind");}}
+ internal static float Duration(int kind){switch(kind){case 1:return EirMercyEffect.Lifetime;case 2:return ThorFuryEffect.Lifetime;case 3:return MimirWisdomEffect.Lifetime;case 4:return SkadiStrideEffect.Lifetime;case 5:return HeimdallWardEffect.Lifetime;default:throw new ArgumentOutOfRangeException("kind");}}
  internal static IAuraEffect Create(int kind){if(kind==1)return new EirMercyEffect();if(kind==2)return new ThorFuryEffect();if(kind==3)return new MimirWisdomEffect();if(kind==4)return new SkadiStrideEffect();if(kind==5)return new HeimdallWardEffect();throw new ArgumentOutOfRangeException("kind");}
 }
 internal static class AuraSprites {
