@@ -18,7 +18,7 @@ namespace OctoPack_addon_Lantern
         private static AuraVec Flow(float u, int stream, float age)
         {
             var phi = u * 7.4f - age * 0.72f + stream * 0.93f;
-            var lag = (0.08f + 0.23f * u) * AuraMath.Sin(u * 3.1415927f);
+            var lag = (0.08f + 0.23f * u) * AuraMath.Sin(u * Mathf.PI);
             return new AuraVec(
                 (0.64f * u * u + lag * AuraMath.Cos(phi)) * Reach,
                 0.02f + (0.78f * u + 0.07f * AuraMath.Sin(u * 6f + stream) * u) * Reach,
@@ -27,7 +27,7 @@ namespace OctoPack_addon_Lantern
 
         private static AuraVec Side(float u, int stream, float age, float thin)
         {
-            var span = (0.08f + 0.07f * u) * AuraMath.Sin(u * 3.1415927f) *
+            var span = (0.08f + 0.07f * u) * AuraMath.Sin(u * Mathf.PI) *
                 (1f - thin * 0.85f) * (1f + 2f * u);
             var phase = u * 7.4f - age * 0.72f + stream * 0.93f;
             return new AuraVec(-0.25f * span, AuraMath.Sin(phase) * span, AuraMath.Cos(phase) * span);

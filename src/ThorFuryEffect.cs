@@ -25,7 +25,7 @@ namespace OctoPack_addon_Lantern
 
         private static AuraVec Jagged(AuraVec a, AuraVec b, float u, int n, int seed, float amplitude)
         {
-            var envelope = AuraMath.Sin(u * 3.1415927f);
+            var envelope = AuraMath.Sin(u * Mathf.PI);
             return AuraVec.Lerp(a, b, u) + new AuraVec(
                 AuraMath.Hash(seed * 173 + n * 31) - 0.5f,
                 (AuraMath.Hash(seed * 197 + n * 47) - 0.5f) * 0.7f,
@@ -90,7 +90,7 @@ namespace OctoPack_addon_Lantern
                     continue;
                 }
 
-                var yaw = k * 6.2831855f / 6f + AuraMath.Hash(identity + 3) * 0.8f;
+                var yaw = k * AuraMath.Tau / 6f + AuraMath.Hash(identity + 3) * 0.8f;
                 var radial = 0.18f + AuraMath.Hash(identity + 11) * 0.18f;
                 var height = 0.24f + AuraMath.Hash(identity + 17) * 0.25f;
                 var start = AuraVec.Polar(radial * grow * Reach, yaw, 0.2f + height * grow * Reach);
@@ -144,10 +144,10 @@ namespace OctoPack_addon_Lantern
             SkyStrike(age, f, reduced);
             for (var n = 0; n < 36; n++)
             {
-                var yaw = AuraMath.Hash(n * 19) * 6.2831855f;
+                var yaw = AuraMath.Hash(n * 19) * AuraMath.Tau;
                 var radial = (float)Math.Sqrt(AuraMath.Hash(n * 13 + 4)) * 0.19f * grow * Reach;
                 var height = 0.2f + (0.18f + AuraMath.Hash(n * 29) * 0.3f) * grow * Reach;
-                var drift = AuraVec.Polar(0.2f * grow * Reach, n % 3 * 6.2831855f / 3f + age * 0.06f, 0f);
+                var drift = AuraVec.Polar(0.2f * grow * Reach, n % 3 * AuraMath.Tau / 3f + age * 0.06f, 0f);
                 var rim = AuraVec.Polar(radial, yaw + age * 0.055f, height);
                 rim += drift;
                 rim.X += AuraMath.Sin(age * 0.55f + n) * 0.025f * grow * Reach;
@@ -182,7 +182,7 @@ namespace OctoPack_addon_Lantern
                     continue;
                 }
 
-                var yaw = AuraMath.Hash(n * 37 + 1) * 6.2831855f;
+                var yaw = AuraMath.Hash(n * 37 + 1) * AuraMath.Tau;
                 var radial = 0.35f + AuraMath.Hash(n * 3 + 17) * 1f;
                 var position = AuraVec.Polar(
                     local * radial * Reach,
@@ -203,7 +203,7 @@ namespace OctoPack_addon_Lantern
             var envelope = AuraMath.Window(age, 0.35f, 0.4f, Duration - 1.2f, Duration);
             for (var n = 0; n < 92; n++)
             {
-                var yaw = AuraMath.Hash(n * 31 + 4) * 6.2831855f;
+                var yaw = AuraMath.Hash(n * 31 + 4) * AuraMath.Tau;
                 var height = 0.24f + (AuraMath.Hash(n * 7) * 0.52f + age * 0.025f) * grow * Reach;
                 var vapour = AuraVec.Polar(
                     (0.12f + AuraMath.Hash(n * 11) * 0.4f) * grow * Reach,
