@@ -15,7 +15,7 @@ namespace OctoPack_addon_Lantern
             AuraVec point = start + AuraVec.Polar(open * .32f * u, angle + .65f, open * .05f * AuraMath.Sin(u * 5f));
             float csAngle = .8f * AuraMath.Sin(strand * .7f) + age * .5f + strand * 2.1f;
             AuraVec cs = AuraVec.Polar(.075f + .035f * AuraMath.Sin(age * .9f + strand * 2), csAngle, .07f + .025f * AuraMath.Sin(age * .7f + strand));
-            return cs + (point - cs) * 6f;
+            return cs + (point - cs) * Reach;
         }
         static AuraVec Side(float u, float time, float age, float open, int j)
         {
@@ -50,7 +50,7 @@ namespace OctoPack_addon_Lantern
                 AuraVec p = Flow(u * intro, time, open, i % 3);
                 p += new AuraVec((AuraMath.Hash(i * 19) - .5f) * .07f, AuraMath.Sin(age * .8f + i) * .013f, (AuraMath.Hash(i * 13) - .5f) * .07f) * (1 + 1.2f * intro);
                 p.Y -= 2.5f * (.075f * fall + .1f * fall * fall);
-                p.X += AuraMath.Sin(i + age * .6f) * fall * .035f * 6f;
+                p.X += AuraMath.Sin(i + age * .6f) * fall * .035f * Reach;
                 float end = Math.Min(Lifetime, releaseAt + 1.65f + AuraMath.Hash(i * 7) * .65f);
                 float alpha = b * (1 - AuraMath.Smooth((age - (end - .75f)) / .75f)) * reduce;
                 float size = (.010f + AuraMath.Hash(i * 3) * .010f) * (1 + 1.2f * intro);
@@ -66,7 +66,7 @@ namespace OctoPack_addon_Lantern
                 if (life <= 0 || life >= span) continue;
                 AuraVec p = Flow(AuraMath.Hash(i * 37), 3.65f, 1f, i % 3);
                 p.Y -= 2.5f * (life * .12f + .19f * life * life);
-                p.X += AuraMath.Sin(i) * life * .06f * 6f; p.Z += AuraMath.Cos(i) * life * .04f * 6f;
+                p.X += AuraMath.Sin(i) * life * .06f * Reach; p.Z += AuraMath.Cos(i) * life * .04f * Reach;
                 float alpha = AuraMath.Window(life, 0, .12f, span - .55f, span) * (1 - AuraMath.Smooth((age - (Lifetime - .75f)) / .75f));
                 f.Dot(p, (.004f + AuraMath.Hash(i) * .004f) * 2.2f, Violet.Opacity(alpha * .65f * reduce), 0, 1, 0, false);
             }
