@@ -13,9 +13,9 @@ namespace OctoPack_addon_Lantern
             float angle = u * 8.2f + .8f * AuraMath.Sin(u * 4.5f + strand * .7f) + age * .5f + strand * 2.1f;
             AuraVec start = AuraVec.Polar(.075f + .18f * AuraMath.Sin(u * 3.14f) + .035f * AuraMath.Sin(u * 13f + age * .9f + strand * 2), angle, .07f + .78f * u + .025f * AuraMath.Sin(u * 11f + age * .7f + strand));
             AuraVec point = start + AuraVec.Polar(open * .32f * u, angle + .65f, open * .05f * AuraMath.Sin(u * 5f));
-            float csAngle = .8f * AuraMath.Sin(strand * .7f) + age * .5f + strand * 2.1f;
-            AuraVec cs = AuraVec.Polar(.075f + .035f * AuraMath.Sin(age * .9f + strand * 2), csAngle, .07f + .025f * AuraMath.Sin(age * .7f + strand));
-            return cs + (point - cs) * Reach;
+            float originAngle = .8f * AuraMath.Sin(strand * .7f) + age * .5f + strand * 2.1f;
+            AuraVec origin = AuraVec.Polar(.075f + .035f * AuraMath.Sin(age * .9f + strand * 2), originAngle, .07f + .025f * AuraMath.Sin(age * .7f + strand));
+            return origin + (point - origin) * Reach;
         }
         static AuraVec Side(float u, float time, float age, float open, int j)
         {
