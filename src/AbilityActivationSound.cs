@@ -171,9 +171,9 @@ sealed class AuraParticleRenderer : IDisposable
         var blended = Find("Legacy Shaders/Particles/Alpha Blended");
         if (!atlas)
         {
-            int size = 128, width = size * 6;
+            int size = AuraSprites.Tile, width = size * AuraSprites.Count;
             var pixels = new Color32[width * size];
-            for (int sprite = 0; sprite < 6; sprite++)
+            for (int sprite = 0; sprite < AuraSprites.Count; sprite++)
                 for (int y = 0; y < size; y++)
                     for (int x = 0; x < size; x++)
                         pixels[y * width + sprite * size + x] = new Color32(255, 255, 255, (byte)Math.Round((double)(255f * AuraSprites.Alpha(sprite, (x + .5f) / size, (y + .5f) / size))));
