@@ -81,9 +81,9 @@ internal static class LanternAura
 
     internal static void Tick()
     {
-        Player p = Player.m_localPlayer; LanternPlugin s = LanternPlugin.Instance;
+        Player p = Player.m_localPlayer; LanternPlugin plugin = LanternPlugin.Instance;
         if (p != recipient) { Clear(); recipient = p; next = 0; }
-        if (!p || !s || !s.Enabled.Value || !Enabled.Value || p.IsDead() || p.IsTeleporting())
+        if (!p || !plugin || !plugin.Enabled.Value || !Enabled.Value || p.IsDead() || p.IsTeleporting())
         { Clear(); return; }
         float now = Time.realtimeSinceStartup;
         if (now < next) return;
@@ -95,7 +95,7 @@ internal static class LanternAura
             if (!source || source.IsDead() || source.IsTeleporting() || source.InGhostMode()) continue;
             int kind = LanternVariants.For(source);
             bool armed;
-            if (!WispRules.IsAura(kind) || !s.VisualState(source, out armed, true) || !armed) continue;
+            if (!WispRules.IsAura(kind) || !plugin.VisualState(source, out armed, true) || !armed) continue;
             LanternRig rig = source.GetComponent<LanternRig>();
             if (!rig || !rig.EmitterReady) continue;
             Vector3 e = rig.EmitterPosition;
