@@ -31,15 +31,15 @@ internal static class LanternItems
     {
         if (LegacyHookRetirement.Retire(item)) return;
         if (!Marked(item)) return; int kind = LanternVariants.Of(item); Sprite currentIcon = LanternVariants.Icon(kind);
-        string remainder = descriptions[kind] ??= LanternVariants.Description(kind)+" "+(kind==6?"Press L to relight the wisp; Shift+L extinguishes it.":LanternFuelRules.Instructions(kind));
-        if (item.m_shared.m_name == LanternVariants.Names[kind] && item.m_shared.m_description == remainder)
+        string description = descriptions[kind] ??= LanternVariants.Description(kind)+" "+(kind==6?"Press L to relight the wisp; Shift+L extinguishes it.":LanternFuelRules.Instructions(kind));
+        if (item.m_shared.m_name == LanternVariants.Names[kind] && item.m_shared.m_description == description)
         {
             item.m_shared.m_itemType=ItemDrop.ItemData.ItemType.Torch;
             if (item.m_shared.m_icons == null || item.m_shared.m_icons.Length != 1 || item.m_shared.m_icons[0] != currentIcon) item.m_shared.m_icons=new[]{currentIcon};
             return;
         }
         item.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(item.m_shared,null);
-        item.m_shared.m_name=LanternVariants.Names[kind]; item.m_shared.m_description=remainder; item.m_shared.m_itemType=ItemDrop.ItemData.ItemType.Torch; item.m_shared.m_useDurability=false; item.m_shared.m_icons=new[]{currentIcon};
+        item.m_shared.m_name=LanternVariants.Names[kind]; item.m_shared.m_description=description; item.m_shared.m_itemType=ItemDrop.ItemData.ItemType.Torch; item.m_shared.m_useDurability=false; item.m_shared.m_icons=new[]{currentIcon};
     }
 
     internal static Sprite Icon()
@@ -96,17 +96,17 @@ internal static class LanternItems
         db.m_recipes.Add(Recipe);
         LanternPlugin.Instance.LoggerInfo("OctoPack Lantern recipe ready: artisan table, 10 iron + 1 chain + 4 crystal + 1 candle wick + 20 resin.");
 
-        GameObject stationPreview = ZNetScene.instance ? ZNetScene.instance.GetPrefab("blackforge") : null;
-        var auraStation = stationPreview ? stationPreview.GetComponent<CraftingStation>() : null;
+        GameObject forgePrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("blackforge") : null;
+        var auraStation = forgePrefab ? forgePrefab.GetComponent<CraftingStation>() : null;
         string[] cores = { "", "RoyalJelly", "SurtlingCore", "Softtissue", "WolfPelt", "Carapace" };
-        int[] cost = { 0, 4, 5, 5, 2, 4 };
+        int[] coreCost = { 0, 4, 5, 5, 2, 4 };
         string[] special = { "", "Bloodbag", "Thunderstone", "Sap", "FreezeGland", "BlackMetal" };
         int[] specialCost = { 0, 10, 1, 10, 10, 10 };
         var wood = db.GetItemPrefab("YggdrasilWood"); var eitr = db.GetItemPrefab("Eitr");
         for (int kind = 1; kind <= 5; kind++)
         {
-            var necessary = db.GetItemPrefab(special[kind]); var core = db.GetItemPrefab(cores[kind]);
-            if (!auraStation || !wood || !eitr || !necessary || !core) continue;
+            var specialItem = db.GetItemPrefab(special[kind]); var core = db.GetItemPrefab(cores[kind]);
+            if (!auraStation || !wood || !eitr || !specialItem || !core) continue;
             var auraObject = new GameObject("Lantern"); auraObject.SetActive(false); auraObject.transform.SetParent(cache.transform, false);
             var auraItem = auraObject.AddComponent<ItemDrop>();
             auraItem.m_itemData = lantern.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -116,7 +116,7 @@ internal static class LanternItems
             var auraRecipe = ScriptableObject.CreateInstance<Recipe>();
             auraRecipe.name = "Recipe_OctoPack_AuraLantern_" + kind; auraRecipe.m_item = auraItem; auraRecipe.m_amount = 1;
             auraRecipe.m_enabled = true; auraRecipe.m_minStationLevel = 1; auraRecipe.m_craftingStation = auraRecipe.m_repairStation = auraStation;
-            auraRecipe.m_resources = new Piece.Requirement[] {Cost(iron,10), Cost(chain,1), Cost(crystal,6), Cost(wood,10), Cost(eitr,15), Cost(necessary,specialCost[kind]), Cost(core,cost[kind])};
+            auraRecipe.m_resources = new Piece.Requirement[] {Cost(iron,10), Cost(chain,1), Cost(crystal,6), Cost(wood,10), Cost(eitr,15), Cost(specialItem,specialCost[kind]), Cost(core,coreCost[kind])};
             variants.Add(auraRecipe, kind); db.m_recipes.Add(auraRecipe);
         }
 
