@@ -30,17 +30,17 @@ namespace OctoPack_addon_Lantern
         {
             int kind = LanternVariants.For(player);
             Hud hud = Hud.instance;
-            RectTransform rune = hud ? AccessTools.Field(typeof(Hud), "m_gpRoot")?.GetValue(hud) as RectTransform : null;
-            if (!WispRules.IsAura(kind) || !rune || !rune.gameObject.activeInHierarchy)
+            RectTransform powerRoot = hud ? AccessTools.Field(typeof(Hud), "m_gpRoot")?.GetValue(hud) as RectTransform : null;
+            if (!WispRules.IsAura(kind) || !powerRoot || !powerRoot.gameObject.activeInHierarchy)
             {
                 Hide();
                 return;
             }
-            if (!root || root.parent != rune.parent)
+            if (!root || root.parent != powerRoot.parent)
             {
                 Dispose();
                 root = new GameObject("OctoPack_LanternAbility", typeof(RectTransform)).GetComponent<RectTransform>();
-                root.SetParent(rune.parent, false);
+                root.SetParent(powerRoot.parent, false);
                 root.sizeDelta = new Vector2(64f, 86f);
                 GameObject iconObject = new GameObject("Icon", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
                 iconObject.transform.SetParent(root, false);
@@ -84,7 +84,7 @@ namespace OctoPack_addon_Lantern
                 label.rectTransform.anchoredPosition = new Vector2(0f, -29f);
             }
             root.gameObject.SetActive(true);
-            rune.GetWorldCorners(corners);
+            powerRoot.GetWorldCorners(corners);
             RectTransform parent = (RectTransform)root.parent;
             Vector3 center = parent.InverseTransformPoint((corners[2] + corners[3]) * 0.5f);
             root.anchorMin = root.anchorMax = parent.pivot;
@@ -92,7 +92,7 @@ namespace OctoPack_addon_Lantern
             bool blocked = false;
             foreach (Transform sibling in parent)
             {
-                if (sibling == root || sibling == rune || !sibling.gameObject.activeInHierarchy)
+                if (sibling == root || sibling == powerRoot || !sibling.gameObject.activeInHierarchy)
                 {
                     continue;
                 }
