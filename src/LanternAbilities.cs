@@ -16,7 +16,7 @@ namespace OctoPack_addon_Lantern
         static readonly AbilityFeedbackGate<Player> feedback=new AbilityFeedbackGate<Player>();
         static readonly float[] recovery=new float[6];
         static Player recipient;static float lastTick;
-        internal static BepInEx.Configuration.ConfigEntry<KeyboardShortcut> Key;
+        internal static ConfigEntry<KeyboardShortcut> Key;
         internal static double Now { get { return DateTime.UtcNow.Subtract(new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds; } }
         internal static void Configure(ConfigFile config)
         {

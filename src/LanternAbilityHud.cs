@@ -146,14 +146,14 @@ namespace OctoPack_addon_Lantern
 
     internal static class LanternAbilityVfx
     {
-        internal static BepInEx.Configuration.ConfigEntry<bool> Visuals;
-        internal static BepInEx.Configuration.ConfigEntry<float> Volume, Scale;
+        internal static ConfigEntry<bool> Visuals;
+        internal static ConfigEntry<float> Volume, Scale;
 
         internal static void Configure(ConfigFile config)
         {
             Visuals = config.Bind("Abilities", "ActivationVisuals", true, "Themed particle sequence from the equipped lantern, with its own opening, peak and fading tail.");
-            Volume = config.Bind("Abilities", "ActivationSoundVolume", 0.65f, new BepInEx.Configuration.ConfigDescription("Positional activation sound volume, multiplied by the game's SFX volume. Zero mutes ability sounds.", new BepInEx.Configuration.AcceptableValueRange<float>(0f, 1f)));
-            Scale = config.Bind("Abilities", "ActivationVisualScale", 1f, new BepInEx.Configuration.ConfigDescription("Size of the momentary lantern activation burst; does not change buff range.", new BepInEx.Configuration.AcceptableValueRange<float>(0.5f, 1.5f)));
+            Volume = config.Bind("Abilities", "ActivationSoundVolume", 0.65f, new ConfigDescription("Positional activation sound volume, multiplied by the game's SFX volume. Zero mutes ability sounds.", new AcceptableValueRange<float>(0f, 1f)));
+            Scale = config.Bind("Abilities", "ActivationVisualScale", 1f, new ConfigDescription("Size of the momentary lantern activation burst; does not change buff range.", new AcceptableValueRange<float>(0.5f, 1.5f)));
         }
 
         internal static void Play(LanternRig emitter, int kind)

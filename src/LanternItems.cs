@@ -45,7 +45,7 @@ internal static class LanternItems
     internal static Sprite Icon()
     {
         if (icon) return icon;
-        using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("OctoPack_addon_Lantern.Icon") ?? throw new System.IO.FileNotFoundException("Custom lantern icon missing");
+        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("OctoPack_addon_Lantern.Icon") ?? throw new System.IO.FileNotFoundException("Custom lantern icon missing");
         using var reader = new System.IO.BinaryReader(stream);
         byte[] raw = reader.ReadBytes(65536);
         if (raw.Length != 65536) throw new System.IO.EndOfStreamException();
