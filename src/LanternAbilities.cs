@@ -35,7 +35,7 @@ namespace OctoPack_addon_Lantern
             double r=Remaining(p);if(r>0){p.Message(MessageHud.MessageType.Center,"Lantern ability ready in "+Math.Ceiling(r)+"s.");return;}
             var view=p.GetComponent<ZNetView>();var z=view!=null?view.GetZDO():null;if(z==null)return;
             p.m_customData[CooldownKey]=(Now+Cooldowns[v]).ToString("R",CultureInfo.InvariantCulture);
-            double owner=WorldTime;z.Set(EventKey,v+"|"+owner.ToString("R",CultureInfo.InvariantCulture));p.Message(MessageHud.MessageType.Center,Names[v]+"!");
+            z.Set(EventKey,v+"|"+WorldTime.ToString("R",CultureInfo.InvariantCulture));p.Message(MessageHud.MessageType.Center,Names[v]+"!");
         }
         static double WorldTime{get{return ZNet.instance?ZNet.instance.GetTime().Ticks/1e7:Now;}}
         internal static void Tick()
