@@ -29,7 +29,7 @@ namespace OctoPack_addon_Lantern
         {
             Player p=Player.m_localPlayer;if(typing||!p||!Key.Value.IsDown())return;
             var plugin=LanternPlugin.Instance;int v=LanternVariants.For(p);
-            if(v==6){p.Message(MessageHud.MessageType.Center,"The wisp clears mist within 25m while lit. It has no activated ability.");return;}
+            if(v==WispRules.Variant){p.Message(MessageHud.MessageType.Center,"The wisp clears mist within 25m while lit. It has no activated ability.");return;}
             bool visible;
             if(!plugin.Enabled.Value||!LanternAura.Enabled.Value||v==0||p.IsDead()||p.IsTeleporting()||!plugin.VisualState(p,out visible,true)||!visible){p.Message(MessageHud.MessageType.Center,"Equip and light an aura lantern first.");return;}
             double r=Remaining(p);if(r>0){p.Message(MessageHud.MessageType.Center,"Lantern ability ready in "+Math.Ceiling(r)+"s.");return;}

@@ -31,7 +31,7 @@ internal static class LanternItems
     {
         if (LegacyHookRetirement.Retire(item)) return;
         if (!Marked(item)) return; int kind = LanternVariants.Of(item); Sprite currentIcon = LanternVariants.Icon(kind);
-        string description = descriptions[kind] ??= LanternVariants.Description(kind)+" "+(kind==6?"Press L to relight the wisp; Shift+L extinguishes it.":LanternFuelRules.Instructions(kind));
+        string description = descriptions[kind] ??= LanternVariants.Description(kind)+" "+(kind==WispRules.Variant?"Press L to relight the wisp; Shift+L extinguishes it.":LanternFuelRules.Instructions(kind));
         if (item.m_shared.m_name == LanternVariants.Names[kind] && item.m_shared.m_description == description)
         {
             item.m_shared.m_itemType=ItemDrop.ItemData.ItemType.Torch;
@@ -140,7 +140,7 @@ internal static class LanternItems
             wispRecipe.name = "Recipe_OctoPack_WispLantern"; wispRecipe.m_item = wispItem; wispRecipe.m_amount = 1; wispRecipe.m_enabled = true;
             wispRecipe.m_minStationLevel = 1; wispRecipe.m_craftingStation = wispRecipe.m_repairStation = station;
             wispRecipe.m_resources = wispCosts;
-            variants.Add(wispRecipe, 6); db.m_recipes.Add(wispRecipe);
+            variants.Add(wispRecipe, WispRules.Variant); db.m_recipes.Add(wispRecipe);
             LanternPlugin.Instance.LoggerInfo("Wisp Lantern recipe ready: artisan table, 10 Yggdrasil wood + 5 black metal + 3 wisps; no fuel required.");
         }
         discoveredPlayer = null; nextDiscovery = 0f;
@@ -199,7 +199,7 @@ internal static class LanternItems
         if (!Marked(__instance)) return;
         int kind = LanternVariants.Of(__instance);
         FuelState state = LanternFuelRules.Decode(__instance.m_customData.TryGetValue(Fuel, out string raw) ? raw : null, kind);
-        if (kind == 6)
+        if (kind == WispRules.Variant)
         {
             __result += "\n<color=#8cd1ff>Wisp Lantern</color>\nClears Mistlands mist within 25m while equipped and lit.\nNo fuel required. " +
                 (state.NeedsRelight ? "Extinguished — press " + LanternPlugin.Instance.RelightKey.Value.ToString() + " to relight." : "The wisp is ready to shine.") +

@@ -285,7 +285,7 @@ namespace OctoPack_addon_Lantern
             int kind = LanternVariants.Of(item);
             string state; fuel = LanternFuelRules.Decode(item.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out state) ? state : null, kind);
             item.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; item.m_equipped = true;
-            bool wisp = kind == 6;
+            bool wisp = kind == WispRules.Variant;
             if (!fuel.NeedsRelight) { if (wisp) WispRules.KeepLit(fuel); else fuel.Advance(0, true, ConsumeFuel, LanternFuelRules.Duration(kind)); }
             Persist(); Publish(true, fuel.Burning);
             Notice(fuel.NeedsRelight ? wisp ? "The wisp is extinguished. Press " + RelightKey.Value + " to relight; no fuel needed." : FuelNotice(kind) : held ? "Off-hand lantern equipped." : "Lantern equipped. " + CarryModeKey.Value + " switches to off-hand.");
@@ -406,7 +406,7 @@ namespace OctoPack_addon_Lantern
                 var root = BackpackBridge.Root(p);
                 if (lamp != null && root)
                 {
-                    int kind = LanternVariants.Of(lamp); bool wisp = kind == 6; bool was = fuel.Burning;
+                    int kind = LanternVariants.Of(lamp); bool wisp = kind == WispRules.Variant; bool was = fuel.Burning;
                     bool changed = wisp ? WispRules.KeepLit(fuel) : fuel.Advance(Time.deltaTime, true, ConsumeFuel, LanternFuelRules.Duration(kind));
                     if (was && !fuel.Burning) Notice(FuelNotice(kind));
                     if (changed || Time.realtimeSinceStartup >= nextSave) { Persist(); nextSave = Time.realtimeSinceStartup + 1f; }

@@ -52,7 +52,7 @@ namespace OctoPack_addon_Lantern
         // Emitter offset below the mount, scaled with the lantern height; the wisp lantern uses its own rig.
         internal static Vector3 EmitterOffset(int variant, float height)
         {
-            if (variant == 6) return WispVisual.Position(height);
+            if (variant == WispRules.Variant) return WispVisual.Position(height);
             float frac = variant == 1 || variant == 3 ? .163f : variant == 4 ? .157f : variant == 2 ? .1655f : variant == 5 ? .157f : .205f;
             return new Vector3(0f, -frac * (height / .274216f), 0f);
         }
@@ -76,7 +76,7 @@ namespace OctoPack_addon_Lantern
         }
 
         internal static string Description(int k)
-            => k == 6
+            => k == WispRules.Variant
                 ? "A captured wisp circles through its root-bound cage, casting gently pulsing blue light "
                   + "and clearing Mistlands mist within 25 metres while equipped and lit. When resting it "
                   + "stays softly blue, gently bobs in the cage centre and casts only a tiny light. No fuel "
