@@ -281,7 +281,7 @@ namespace OctoPack_addon_Lantern
                 return;
             }
             float[] samples = AbilityActivationSound.Samples(k);
-            AudioClip clip = AudioClip.Create("OctoPack_Activation_" + k, samples.Length, 1, 44100, false);
+            AudioClip clip = AudioClip.Create("OctoPack_Activation_" + k, samples.Length, 1, AbilityActivationSound.Rate, false);
             try
             {
                 if (!clip || !clip.SetData(samples, 0))

@@ -115,7 +115,7 @@ internal static class LanternItems
             Mark(auraItem.m_itemData);
             var auraRecipe = ScriptableObject.CreateInstance<Recipe>();
             auraRecipe.name = "Recipe_OctoPack_AuraLantern_" + kind; auraRecipe.m_item = auraItem; auraRecipe.m_amount = 1;
-            auraRecipe.m_enabled = true; auraRecipe.m_minStationLevel = 1; auraRecipe.m_craftingStation = auraRecipe.m_repairStation = auraStation;
+            auraRecipe.m_enabled = true; auraRecipe.m_minStationLevel = LanternFuelRules.AuraStationLevel; auraRecipe.m_craftingStation = auraRecipe.m_repairStation = auraStation;
             auraRecipe.m_resources = new Piece.Requirement[] {Cost(iron,10), Cost(chain,1), Cost(crystal,6), Cost(wood,10), Cost(eitr,15), Cost(specialItem,specialCost[kind]), Cost(core,coreCost[kind])};
             variants.Add(auraRecipe, kind); db.m_recipes.Add(auraRecipe);
         }
