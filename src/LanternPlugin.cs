@@ -255,7 +255,7 @@ namespace OctoPack_addon_Lantern
             if (Instance.handTransition) return true;
             if (__instance == Player.m_localPlayer && Instance.IsActive(item))
             {
-                // Preserve an off-hand carry across Valheight bed sleep: RelaxComfort/MoveAttachToBack
+                // Preserve an off-hand carry across Valheim bed sleep: RelaxComfort/MoveAttachToBack
                 // briefly unequips the lantern and its restore hook only takes m_lastLeftItem.
                 // Detach skips any ToBackWeapon while the user explicitly wanted a hand item.
                 bool wasHeld = Instance.handMode;
@@ -294,7 +294,7 @@ namespace OctoPack_addon_Lantern
         {
             pendingBackpackReturn = null;
             Persist();
-            // Item move/equip luggage can deactivate without restoring weapon pose.
+            // Item move/equip paths can deactivate without restoring weapon pose.
             // Make the native hand item explicit as well as deselecting the marker.
             if (unequipHeld && handMode && lamp != null && owner && !handTransition) { handTransition = true; try { owner.UnequipItem(lamp, false); } finally { handTransition = false; } }
             if (lamp != null) { lamp.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "0"; lamp.m_equipped = false; }
@@ -322,7 +322,7 @@ namespace OctoPack_addon_Lantern
                 // LeftItem is exclusive with native right-hand/two-hand slots. Only this
                 // passthrough type permits simultaneous attack/block with any right item.
                 item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
-                // Valheight hammer/swing2H detection uses m_rightItem; the lantern must leave that native slot.
+                // Valheim hammer/swing2H detection uses m_rightItem; the lantern must leave that native slot.
                 if (hammer) right.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
                 equipped = p.EquipItem(item, false) && LeftItem(p) == item;
             }
