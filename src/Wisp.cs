@@ -7,19 +7,19 @@ using UnityEngine.Rendering;
 namespace OctoPack_addon_Lantern;
 internal static class WispCage
 {
-  private const string Arg = "OctoPack_addon_Lantern.WispCage";
+  private const string ResourceName = "OctoPack_addon_Lantern.WispCage";
   internal static Material Load(Transform parent,int layer,float height,List<Vector3> contacts,List<UnityEngine.Object> owned,Material loadedMaterial)
   {
     Material primary = null;
-    using(var stream = typeof(WispCage).Assembly.GetManifestResourceStream(Arg) ?? throw new FileNotFoundException("Approved wisp cage resource missing"))
+    using(var stream = typeof(WispCage).Assembly.GetManifestResourceStream(ResourceName) ?? throw new FileNotFoundException("Approved wisp cage resource missing"))
     using(var read = new BinaryReader(stream))
     {
       if(read.ReadInt32() != 0x5753504C || read.ReadInt32() != 1) throw new InvalidDataException("Wisp cage format");
       var reference = read.ReadSingle();
       var scale = height / reference;
-      var materials = read.ReadInt32();
-      if(reference < 0.30f || reference > 0.35f || materials != 6) throw new InvalidDataException("Wisp cage dimensions/materials");
-      for(var m = 0;m < materials;m++)
+      var materialCount = read.ReadInt32();
+      if(reference < 0.30f || reference > 0.35f || materialCount != 6) throw new InvalidDataException("Wisp cage dimensions/materials");
+      for(var m = 0;m < materialCount;m++)
       {
         var name = read.ReadString();
         var color = new Color(read.ReadSingle(),read.ReadSingle(),read.ReadSingle(),read.ReadSingle());
