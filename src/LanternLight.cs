@@ -76,7 +76,7 @@ internal sealed class LanternLight : IDisposable {
         this.portableVariant = portableVariant;
         this.portableArm = portableArm;
         standardLantern = Variant == 0;
-        isWisp = Variant == 6;
+        isWisp = Variant == WispRules.Variant;
         lamp = new GameObject("OctoPack_LanternLight");
         lamp.transform.SetParent(parent, false);
         lamp.transform.localPosition = LanternVariants.EmitterOffset(Variant, ModelHeight);
@@ -138,7 +138,7 @@ internal sealed class LanternLight : IDisposable {
             mist!.Tick(lamp.transform.position, active && (portableVariant >= 0 || (wearer && !wearer!.IsDead() && !wearer.IsTeleporting())));
         }
         int variant = Variant;
-        float range = isWisp ? 20f : variant > 0 ? AuraRadius : plugin.Range.Value;
+        float range = isWisp ? WispRules.LightRange : variant > 0 ? AuraRadius : plugin.Range.Value;
         Set(light, "color", LanternVariants.Colors[variant]);
         Set(wearerLight, "color", LanternVariants.Colors[variant]);
         brightness = isWisp
@@ -246,7 +246,7 @@ internal sealed class LanternLight : IDisposable {
             Set(wearerLight, "shadows", "None");
         }
         Set(wearerLight, "cullingMask", filter.Bit);
-        Set(wearerLight, "range", isWisp ? 20f : LanternVariants.For(wearer) > 0 ? LanternAura.Radius(wearer) : plugin.Range.Value);
+        Set(wearerLight, "range", isWisp ? WispRules.LightRange : LanternVariants.For(wearer) > 0 ? LanternAura.Radius(wearer) : plugin.Range.Value);
         Set(wearerLight, "intensity", brightness * plugin.WearerFillMultiplier.Value);
         Set(wearerLight, "enabled", true);
     }

@@ -27,7 +27,7 @@ namespace OctoPack_addon_Lantern
             try
             {
                 // Variant 6 has no model asset.
-                if(variant==6){Material wispMaterial=WispCage.Load(parent,layer,height,contacts,result.owned,loadedMaterial);result.wisp=new WispVisual(parent,layer,height,wispMaterial);return result;}
+                if(variant==WispRules.Variant){Material wispMaterial=WispCage.Load(parent,layer,height,contacts,result.owned,loadedMaterial);result.wisp=new WispVisual(parent,layer,height,wispMaterial);return result;}
                 const string resource="OctoPack_addon_Lantern.Model";
                 using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream(resource+(variant==0?string.Empty:variant.ToString())) ?? throw new FileNotFoundException("Custom lantern model missing"))
                 using(BinaryReader reader=new BinaryReader(stream))

@@ -70,7 +70,7 @@ namespace OctoPack_addon_Lantern
                 int kind = LanternVariants.Of(lantern);
                 var fuel = lantern.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out var saved) ? saved : null;
                 var fuelState = LanternFuelRules.Decode(fuel, kind);
-                model.SetLit(kind == 6 ? !fuelState.NeedsRelight : fuelState.Burning, true);
+                model.SetLit(kind == WispRules.Variant ? !fuelState.NeedsRelight : fuelState.Burning, true);
             }
             catch (Exception error) { Release(); nextRetry = Time.realtimeSinceStartup + 10f; plugin.LoggerInfo("Menu lantern replacement failed: " + error); }
         }

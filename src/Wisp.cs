@@ -104,7 +104,7 @@ internal sealed class WispMistField : System.IDisposable
     }
     source.shape = ParticleSystemForceFieldShape.Sphere;
     source.startRange = 0f;
-    source.endRange = 25f;
+    source.endRange = WispRules.MistRadius;
     field.AddComponent<Demister>();
   }
   internal void Tick(Vector3 position, bool lit) { field.transform.position = position; if(field.activeSelf != lit) field.SetActive(lit); }
@@ -116,7 +116,7 @@ internal static class WispRecipe
   internal const string Station = "piece_artisanstation";
   internal static readonly string[] Materials = { "YggdrasilWood","BlackMetal","Wisp" };
   internal static readonly int[] Amounts = { 10,5,3 };
-  internal static bool Enabled(int kind,bool magicKnown) => kind == 6 || magicKnown;
+  internal static bool Enabled(int kind,bool magicKnown) => kind == WispRules.Variant || magicKnown;
 }
 
 internal static class WispRules
