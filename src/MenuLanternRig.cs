@@ -68,7 +68,7 @@ namespace OctoPack_addon_Lantern
                 mount.rotation = Quaternion.LookRotation(player.transform.forward, Vector3.up);
                 model.SetGlassOpacity(plugin.GlassOpacity.Value);
                 int kind = LanternVariants.Of(lantern);
-                var fuel = lantern.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out var saved) ? saved : null;
+                var fuel = lantern.m_customData.TryGetValue(LanternItems.Fuel, out var saved) ? saved : null;
                 var fuelState = LanternFuelRules.Decode(fuel, kind);
                 model.SetLit(kind == WispRules.Variant ? !fuelState.NeedsRelight : fuelState.Burning, true);
             }
