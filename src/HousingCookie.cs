@@ -34,8 +34,8 @@ namespace OctoPack_addon_Lantern
                     for(int ray=0;ray<pixels.Length;ray++)
                     {
                         byte center=reader.ReadByte();reader.ReadByte();reader.ReadByte();reader.ReadByte();
-                        float congruent=Transmission(center,strength);
-                        pixels[ray]=new Color(congruent,congruent,congruent,congruent);
+                        float transmission=Transmission(center,strength);
+                        pixels[ray]=new Color(transmission,transmission,transmission,transmission);
                     }
                     cookie.SetPixels(pixels,(CubemapFace)face);
                 }

@@ -31,7 +31,7 @@ internal sealed class LanternLight : IDisposable {
     static Type? probeType;
     int renderId = -1;
     readonly float flickerPhase = UnityEngine.Random.Range(0f, 10f);
-    float lastCookie = float.NaN;
+    float lastCookieStrength = float.NaN;
     float lastRange = float.NaN;
     float lastShadowStrength = float.NaN;
 
@@ -151,9 +151,9 @@ internal sealed class LanternLight : IDisposable {
             lastShadowStrength = shadowStrength;
             Set(light, "shadowStrength", lastShadowStrength);
         }
-        if (standardLantern && (!configured || lastCookie != plugin.HousingShadowStrength.Value || lastShadows != plugin.Shadows.Value)) {
-            lastCookie = plugin.HousingShadowStrength.Value;
-            Set(light, "cookie", plugin.Shadows.Value ? HousingCookie.Get(lastCookie, 0) : null);
+        if (standardLantern && (!configured || lastCookieStrength != plugin.HousingShadowStrength.Value || lastShadows != plugin.Shadows.Value)) {
+            lastCookieStrength = plugin.HousingShadowStrength.Value;
+            Set(light, "cookie", plugin.Shadows.Value ? HousingCookie.Get(lastCookieStrength, 0) : null);
         }
         if (!configured || lastShadows != plugin.Shadows.Value) {
             lastShadows = plugin.Shadows.Value;

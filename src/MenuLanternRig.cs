@@ -53,16 +53,16 @@ namespace OctoPack_addon_Lantern
                 if (model == null || native != source || Mathf.Abs(height - replacementHeight) > .001f)
                 {
                     Release(); native = source; wasActive = source.activeSelf; height = replacementHeight;
-                    Material sharedGlass = null;
+                    Material opaqueMaterial = null;
                     var renderers = source.GetComponentsInChildren<MeshRenderer>(true);
                     foreach (var renderer in renderers)
                         foreach (var material in renderer.sharedMaterials)
-                            if (material && material.renderQueue < 2500) { sharedGlass = material; break; }
+                            if (material && material.renderQueue < 2500) { opaqueMaterial = material; break; }
                     mount = new GameObject("OctoPack_MenuLantern").transform;
                     mount.SetParent(anchor, false);
                     mount.localPosition = plugin.HandOffset.Value;
                     mount.localScale = LanternSizing.Compensate(Vector3.one, anchor.lossyScale);
-                    model = LanternModel.Load(mount, gameObject.layer, height, new List<Vector3>(), sharedGlass, LanternVariants.Of(lantern));
+                    model = LanternModel.Load(mount, gameObject.layer, height, new List<Vector3>(), opaqueMaterial, LanternVariants.Of(lantern));
                 }
                 native.SetActive(false);
                 mount.rotation = Quaternion.LookRotation(player.transform.forward, Vector3.up);

@@ -114,8 +114,8 @@ internal sealed class WearerLightFilter : System.IDisposable
   {
     if(disposed) return;
     disposed = true;
-    foreach(var renderer in objects)
-      if(renderer.Key && renderer.Key.layer == Layer) renderer.Key.layer = renderer.Value;
+    foreach(var pair in objects)
+      if(pair.Key && pair.Key.layer == Layer) pair.Key.layer = pair.Value;
     objects.Clear();
     live.Remove(this);
     foreach(var mask in masks.Values)
