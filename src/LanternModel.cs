@@ -129,7 +129,7 @@ namespace OctoPack_addon_Lantern
                         if(material==3) result.glassRenderers.Add(renderer);
                         bool solid=material!=3 && material!=6 && (variant==4?material!=7:(variant>0 || material!=7));
                         if(variant==0?(material==0 || material==1):solid) child.AddComponent<LanternHousing>();
-                        System.Reflection.PropertyInfo shadows=renderer.GetType().GetProperty("shadowCastingMode");
+                        PropertyInfo shadows=renderer.GetType().GetProperty("shadowCastingMode");
                         if(shadows!=null) shadows.SetValue(renderer,Enum.Parse(shadows.PropertyType,
                             variant==0?(material==0||material==1||material==3||material==6||material==7?"Off":"On"):solid?"TwoSided":"Off"),null);
                         if(variant==0 && (material==6 || material==7)){result.flames.Add(child);child.SetActive(false);continue;}

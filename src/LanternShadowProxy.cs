@@ -8,7 +8,7 @@ namespace OctoPack_addon_Lantern
     /// <summary>Dedicated no-behaviour member type.</summary>
     internal sealed class LanternShadowProxyMember : MonoBehaviour {}
 
-    internal sealed class LanternShadowProxy : System.IDisposable
+    internal sealed class LanternShadowProxy : IDisposable
     {
         private static readonly List<LanternShadowProxy> live = new List<LanternShadowProxy>();
         private static readonly Dictionary<Component, int> masks = new Dictionary<Component, int>();

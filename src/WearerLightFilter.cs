@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 namespace OctoPack_addon_Lantern;
-internal sealed class WearerLightFilter : System.IDisposable
+internal sealed class WearerLightFilter : IDisposable
 {
   private static float nextMaskScan;
   private static readonly List<WearerLightFilter> live = [];
-  private static readonly Dictionary<UnityEngine.Component, Mask> masks = [];
+  private static readonly Dictionary<Component, Mask> masks = [];
 
   private readonly Player wearer;
   private readonly Dictionary<GameObject,int> objects = [];
@@ -130,7 +130,7 @@ internal sealed class WearerLightFilter : System.IDisposable
 
   private sealed class Mask
   {
-    internal UnityEngine.Component Target;
+    internal Component Target;
     internal int Original;
   }
 }

@@ -92,7 +92,7 @@ internal static class WispCage
   }
 }
 
-internal sealed class WispMistField : System.IDisposable
+internal sealed class WispMistField : IDisposable
 {
   private readonly GameObject field;
   internal WispMistField(ParticleSystemForceField native = null) { field = new GameObject("OctoPack_WispMist25m"); field.SetActive(false);
@@ -139,7 +139,7 @@ internal static class WispRules
   internal static float RestHeight(double time,float height) => (-0.20f + 0.008f * (float)Math.Sin(time * 1.3)) * height / ReferenceHeight;
 }
 
-internal sealed class WispVisual : System.IDisposable
+internal sealed class WispVisual : IDisposable
 {
   private readonly GameObject body;
   private readonly Mesh mesh;
@@ -216,7 +216,7 @@ internal sealed class WispSoundGate
   { if(!lit) { started = false; return false; } if(!ready || started) return false; started = true; return true; }
 }
 
-internal sealed class WispSound : System.IDisposable
+internal sealed class WispSound : IDisposable
 {
   private readonly Transform parent;
   private AudioSource audio;
