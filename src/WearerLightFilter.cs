@@ -62,8 +62,7 @@ internal sealed class WearerLightFilter : IDisposable
       foreach(var component in gameObject.GetComponents<Component>())
       {
         if(!component) continue;
-        var type = component.GetType();
-        var name = type.Name;
+        var name = component.GetType().Name;
         if(name.EndsWith("Collider",StringComparison.Ordinal) || name == "Rigidbody" || component is Character) { physics = true; break; }
       }
       if(physics) { LanternPlugin.Instance.LoggerInfo($"Lantern shadow filter skipped physics renderer {gameObject.name}"); continue; }
