@@ -96,7 +96,7 @@ internal static class LanternItems
         db.m_recipes.Add(Recipe);
         LanternPlugin.Instance.LoggerInfo("OctoPack Lantern recipe ready: artisan table, 10 iron + 1 chain + 4 crystal + 1 candle wick + 20 resin.");
 
-        GameObject forgePrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("blackforge") : null;
+        GameObject forgePrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(LanternFuelRules.AuraStation) : null;
         var auraStation = forgePrefab ? forgePrefab.GetComponent<CraftingStation>() : null;
         string[] cores = { "", "RoyalJelly", "SurtlingCore", "Softtissue", "WolfPelt", "Carapace" };
         int[] coreCost = { 0, 4, 5, 5, 2, 4 };
@@ -111,7 +111,7 @@ internal static class LanternItems
             var auraItem = auraObject.AddComponent<ItemDrop>();
             auraItem.m_itemData = lantern.GetComponent<ItemDrop>().m_itemData.Clone();
             auraItem.m_itemData.m_dropPrefab = lantern;
-            auraItem.m_itemData.m_customData = new() { ["OctoPack_addon_Lantern.Variant.v1"] = kind.ToString() };
+            auraItem.m_itemData.m_customData = new() { [LanternVariants.Key] = kind.ToString() };
             Mark(auraItem.m_itemData);
             var auraRecipe = ScriptableObject.CreateInstance<Recipe>();
             auraRecipe.name = "Recipe_OctoPack_AuraLantern_" + kind; auraRecipe.m_item = auraItem; auraRecipe.m_amount = 1;
@@ -134,7 +134,7 @@ internal static class LanternItems
             var wispItem = wispObject.AddComponent<ItemDrop>();
             wispItem.m_itemData = lantern.GetComponent<ItemDrop>().m_itemData.Clone();
             wispItem.m_itemData.m_dropPrefab = lantern;
-            wispItem.m_itemData.m_customData = new() { ["OctoPack_addon_Lantern.Variant.v1"] = "6" };
+            wispItem.m_itemData.m_customData = new() { [LanternVariants.Key] = "6" };
             Mark(wispItem.m_itemData);
             var wispRecipe = ScriptableObject.CreateInstance<Recipe>();
             wispRecipe.name = "Recipe_OctoPack_WispLantern"; wispRecipe.m_item = wispItem; wispRecipe.m_amount = 1; wispRecipe.m_enabled = true;
@@ -179,7 +179,7 @@ internal static class LanternItems
         foreach (var item in player.GetInventory().GetAllItems())
             if (!__state.Before.Contains(item) && Is(item, "Lantern"))
             {
-                item.m_customData["OctoPack_addon_Lantern.Variant.v1"] = __state.Kind.ToString(); Mark(item);
+                item.m_customData[LanternVariants.Key] = __state.Kind.ToString(); Mark(item);
                 item.m_customData[Equipped] = "0";
             }
     }

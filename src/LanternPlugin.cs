@@ -283,8 +283,8 @@ namespace OctoPack_addon_Lantern
             }
             owner = p; lamp = item; handMode = held;
             int kind = LanternVariants.Of(item);
-            string state; fuel = LanternFuelRules.Decode(item.m_customData.TryGetValue("OctoPack_addon_Lantern.Fuel.v1", out state) ? state : null, kind);
-            item.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; item.m_equipped = true;
+            string state; fuel = LanternFuelRules.Decode(item.m_customData.TryGetValue(LanternItems.Fuel, out state) ? state : null, kind);
+            item.m_customData[LanternItems.Equipped] = "1"; item.m_equipped = true;
             bool wisp = kind == WispRules.Variant;
             if (!fuel.NeedsRelight) { if (wisp) WispRules.KeepLit(fuel); else fuel.Advance(0, true, ConsumeFuel, LanternFuelRules.Duration(kind)); }
             Persist(); Publish(true, fuel.Burning);
@@ -297,7 +297,7 @@ namespace OctoPack_addon_Lantern
             // Item move/equip paths can deactivate without restoring weapon pose.
             // Make the native hand item explicit as well as deselecting the marker.
             if (unequipHeld && handMode && lamp != null && owner && !handTransition) { handTransition = true; try { owner.UnequipItem(lamp, false); } finally { handTransition = false; } }
-            if (lamp != null) { lamp.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "0"; lamp.m_equipped = false; }
+            if (lamp != null) { lamp.m_customData[LanternItems.Equipped] = "0"; lamp.m_equipped = false; }
             Publish(false, false); lamp = null; fuel = null; handMode = false;
         }
         private static ItemDrop.ItemData RightItem(Humanoid p) { return RightField.GetValue(p) as ItemDrop.ItemData; }
@@ -352,7 +352,7 @@ namespace OctoPack_addon_Lantern
         }
         private void Persist()
         {
-            if (lamp != null && fuel != null) lamp.m_customData["OctoPack_addon_Lantern.Fuel.v1"] = fuel.Encode();
+            if (lamp != null && fuel != null) lamp.m_customData[LanternItems.Fuel] = fuel.Encode();
         }
         private void Publish(bool active, bool lit)
         {
@@ -360,7 +360,7 @@ namespace OctoPack_addon_Lantern
             if (nview && nview.IsOwner() && z != null)
             {
                 int variant = active ? LanternVariants.Of(lamp) : 0;
-                if (z.GetInt("OctoPack_addon_Lantern.Variant.v1", 0) != variant) z.Set("OctoPack_addon_Lantern.Variant.v1", variant);
+                if (z.GetInt(LanternVariants.Key, 0) != variant) z.Set(LanternVariants.Key, variant);
                 if (z.GetBool(NetEquipped, false) != active) z.Set(NetEquipped, active);
                 if (z.GetBool(NetLit, false) != lit) z.Set(NetLit, lit);
                 int mode = active ? handMode ? 2 : 1 : 0;
@@ -387,7 +387,7 @@ namespace OctoPack_addon_Lantern
                     Notice("Lantern wearer shadows " + (ExcludeWearerShadows.Value ? "excluded" : "enabled") + ".");
                 }
                 foreach (var item in p.GetInventory().GetAllItems()) { LanternItems.Decorate(item); if (LanternItems.Marked(item)) item.m_equipped = IsActive(item); }
-                if (!Enabled.Value || p.IsDead()) { var wanted = lamp; Deactivate(); if (wanted != null) wanted.m_customData["OctoPack_addon_Lantern.Equipped.v1"] = "1"; return; }
+                if (!Enabled.Value || p.IsDead()) { var wanted = lamp; Deactivate(); if (wanted != null) wanted.m_customData[LanternItems.Equipped] = "1"; return; }
                 if (lamp != null && !CanEquip(p, lamp)) Deactivate();
                 if (pendingBackpackReturn != null)
                 {
