@@ -397,7 +397,7 @@ namespace OctoPack_addon_Lantern
                 if (lamp == null)
                     foreach (var moved in p.GetInventory().GetAllItems())
                         if (LanternItems.Wanted(moved) && LanternItems.Marked(moved) && CanEquip(p, moved)) { Activate(p, moved, false); break; }
-                if (lamp != null && lamp.m_customData.TryGetValue("OctoPack_addon_Lantern.RestoreCarry.v1", out string carry))
+                if (lamp != null && lamp.m_customData.TryGetValue("OctoPack_addon_Lantern.RestoreCarry.v1", out _))
                 {
                     lamp.m_customData.Remove("OctoPack_addon_Lantern.RestoreCarry.v1");
                 }
