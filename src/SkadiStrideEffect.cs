@@ -4,7 +4,7 @@ using UnityEngine;
 namespace OctoPack_addon_Lantern
 {
     /// <summary>
-    ///   Frost Stride: a flat bounded radial frost field with slow per-stream advection.
+    ///   Skadi's Stride: a flat bounded radial frost field with slow per-stream advection.
     /// </summary>
     internal sealed class SkadiStrideEffect : IAuraEffect
     {

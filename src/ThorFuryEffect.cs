@@ -4,7 +4,7 @@ using UnityEngine;
 namespace OctoPack_addon_Lantern
 {
     /// <summary>
-    ///   Stormcaller: two visibly distinct sky bolts and brightly lit stable cloud cells.
+    ///   Thor's Fury: two visibly distinct sky bolts and brightly lit stable cloud cells.
     /// </summary>
     internal sealed class ThorFuryEffect : IAuraEffect
     {
