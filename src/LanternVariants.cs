@@ -7,10 +7,10 @@ using UnityEngine;
 
 namespace OctoPack_addon_Lantern
 {
-    #region Lantern variants
     // Variant kinds stored on the lantern item: 0 plain, 1–5 blessings, 6 wisp lantern.
     internal static class LanternVariants
     {
+        #region Lantern variants
         internal const string Key = "OctoPack_addon_Lantern.Variant.v1";
 
         // English item names per kind
